@@ -7,7 +7,7 @@ namespace IBM.Taltavel.AccessManager.Admin {
   /// <summary>
   /// An object to host an administration context.
   /// </summary>
-  public class AdminContext: IDisposable
+  public partial class AdminContext: IDisposable
   {
     /// <summary>
     /// The administration context.
