@@ -141,8 +141,10 @@ namespace IBM.Taltavel.AccessManager.Admin
         /// <param name="netmasks">Array of netmasks.</param>
         /// <param name="authMethods">Array of authentication methods.</param>
         [DllImport ("pdadminapi", EntryPoint="ivadmin_pop_getipauth")]
-        static extern int ivadmin_pop_getipauth(int pop, out int count, out long[] networks,
-							out long[] netmasks, out int[] authMethods);
+        static extern int ivadmin_pop_getipauth(int pop, out int count,
+							[MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] out long[] networks,
+							[MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] out long[] netmasks,
+							[MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] out int[] authMethods);
 
         /// <summary>
         /// ivadmin_pop_setipauth native method

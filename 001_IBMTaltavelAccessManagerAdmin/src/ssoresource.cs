@@ -122,9 +122,8 @@ namespace IBM.Taltavel.AccessManager.Admin
             string[] strings = new string[numberOfStrings];
 
             for (int i = 0; i < numberOfStrings; i++) {
-                // Entries are read as 4-byte ints, so this walk assumes 32-bit pointers; element 3
-                // sits at byte offset 12 from pstr.
-                int nativeStringHandle = *(int*)((int)pstr + (i*4));
+                // Each entry is a native pointer; its low 32 bits hold the handle.
+                int nativeStringHandle = *(int*)((int)pstr + (i*sizeof(sbyte *)));
                 // Each native string is copied to managed memory and freed immediately, so no
                 // element is freed twice by the array release below.
                 strings[i] = AdminApiMemMgmt.CopyAndFree(nativeStringHandle);

@@ -21,6 +21,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/mman.h>
+#include <arpa/inet.h>
 #include <time.h>
 
 #define IVADMIN_INFO 0
@@ -165,7 +166,18 @@ static const char *schema =
 	"CREATE TABLE IF NOT EXISTS objects(name TEXT PRIMARY KEY, type INT, description TEXT, pa INT DEFAULT 1,"
 	" acl TEXT, pop TEXT, rule TEXT, space INT DEFAULT 0);"
 	"CREATE TABLE IF NOT EXISTS attrs(obj TEXT, key TEXT, value TEXT, PRIMARY KEY(obj, key, value));"
-	"CREATE TABLE IF NOT EXISTS domains(id TEXT PRIMARY KEY, admin TEXT, pwd TEXT, description TEXT);";
+	"CREATE TABLE IF NOT EXISTS domains(id TEXT PRIMARY KEY, admin TEXT, pwd TEXT, description TEXT);"
+	"CREATE TABLE IF NOT EXISTS action_groups(id TEXT PRIMARY KEY);"
+	"CREATE TABLE IF NOT EXISTS actions(grp TEXT, id TEXT, description TEXT, type TEXT, PRIMARY KEY(grp, id));"
+	"CREATE TABLE IF NOT EXISTS pops(id TEXT PRIMARY KEY, description TEXT, days INT DEFAULT 0, start INT DEFAULT 0,"
+	" end INT DEFAULT 0, reference INT DEFAULT 0, anyother INT DEFAULT 0, warn INT DEFAULT 0, audit INT DEFAULT 0,"
+	" qop TEXT DEFAULT 'none');"
+	"CREATE TABLE IF NOT EXISTS ipauth(pop TEXT, network INT, netmask INT, level INT, PRIMARY KEY(pop, network, netmask));"
+	"CREATE TABLE IF NOT EXISTS rules(id TEXT PRIMARY KEY, description TEXT, text TEXT, reason TEXT);"
+	"CREATE TABLE IF NOT EXISTS ssoweb(id TEXT PRIMARY KEY, description TEXT);"
+	"CREATE TABLE IF NOT EXISTS ssocreds(target TEXT, type INT, usr TEXT, ssouser TEXT, ssopwd TEXT, PRIMARY KEY(target, type, usr));"
+	"CREATE TABLE IF NOT EXISTS servers(id TEXT PRIMARY KEY, app TEXT, host TEXT, mode INT, port INT);"
+	"INSERT OR IGNORE INTO action_groups(id) VALUES('primary');";
 
 static int bindv(sqlite3_stmt *st, const char *fmt, va_list ap)
 {
@@ -173,6 +185,8 @@ static int bindv(sqlite3_stmt *st, const char *fmt, va_list ap)
 	for (i = 0; fmt && fmt[i]; i++) {
 		if (fmt[i] == 's')
 			sqlite3_bind_text(st, i + 1, va_arg(ap, const char *), -1, SQLITE_TRANSIENT);
+		else if (fmt[i] == 'l')
+			sqlite3_bind_int64(st, i + 1, va_arg(ap, int64_t));
 		else
 			sqlite3_bind_int(st, i + 1, va_arg(ap, int));
 	}
@@ -891,5 +905,478 @@ int ivadmin_objectspace_list(int ctx, int *count, char ***spaces, int *rsp)
 	*spaces = NULL;
 	CTX(ctx, rsp);
 	names(query("SELECT name FROM objects WHERE space = 1 ORDER BY name", NULL), count, spaces);
+	return OK(rsp);
+}
+
+/* ---------------------------------------------------------------- actions and action groups */
+
+int ivadmin_action_create_in_group(int ctx, const char *id, const char *desc, const char *type, const char *grp, int *rsp)
+{
+	CTX(ctx, rsp);
+	if (!id || strlen(id) != 1)
+		return FAIL(rsp, E_INVALID, "Action %s must be one character", id ? id : "");
+	if (!exists("SELECT id FROM action_groups WHERE id = ?", "s", grp, NULL))
+		return FAIL(rsp, E_MISSING, "Action group %s does not exist", grp);
+	return changed(rsp, run("INSERT INTO actions(grp, id, description, type) VALUES(?, ?, ?, ?)", "ssss",
+		grp, id, desc, type), "Action", id);
+}
+
+int ivadmin_action_delete_from_group(int ctx, const char *id, const char *grp, int *rsp)
+{
+	CTX(ctx, rsp);
+	return changed(rsp, run("DELETE FROM actions WHERE grp = ? AND id = ?", "ss", grp, id), "Action", id);
+}
+
+int ivadmin_action_create(int ctx, const char *id, const char *desc, const char *type, int *rsp)
+{ return ivadmin_action_create_in_group(ctx, id, desc, type, "primary", rsp); }
+int ivadmin_action_delete(int ctx, const char *id, int *rsp)
+{ return ivadmin_action_delete_from_group(ctx, id, "primary", rsp); }
+
+/* Handles of records (id, description, type), in an arena array of ints. */
+int ivadmin_action_list_in_group(int ctx, const char *grp, int *count, int **actions, int *rsp)
+{
+	rows r;
+	int i;
+	*count = 0;
+	*actions = NULL;
+	CTX(ctx, rsp);
+	if (!exists("SELECT id FROM action_groups WHERE id = ?", "s", grp, NULL))
+		return FAIL(rsp, E_MISSING, "Action group %s does not exist", grp);
+	r = query("SELECT id, description, type FROM actions WHERE grp = ? ORDER BY id", "s", grp);
+	*count = r.count;
+	*actions = amalloc((r.count ? r.count : 1) * sizeof(int));
+	for (i = 0; i < r.count; i++)
+		(*actions)[i] = h(r.cell[i]);
+	free(r.cell);
+	return OK(rsp);
+}
+
+int ivadmin_action_list(int ctx, int *count, int **actions, int *rsp)
+{ return ivadmin_action_list_in_group(ctx, "primary", count, actions, rsp); }
+
+char *ivadmin_action_getid(int a) { return mstrdup(col(a, 0)); }
+char *ivadmin_action_getdescription(int a) { return mstrdup(col(a, 1)); }
+char *ivadmin_action_gettype(int a) { return mstrdup(col(a, 2)); }
+
+int ivadmin_action_group_create(int ctx, const char *grp, int *rsp)
+{
+	CTX(ctx, rsp);
+	return changed(rsp, run("INSERT INTO action_groups(id) VALUES(?)", "s", grp), "Action group", grp);
+}
+
+int ivadmin_action_group_delete(int ctx, const char *grp, int *rsp)
+{
+	CTX(ctx, rsp);
+	if (grp && !strcmp(grp, "primary"))
+		return FAIL(rsp, E_INVALID, "The primary action group cannot be deleted");
+	if (!changed(rsp, run("DELETE FROM action_groups WHERE id = ?", "s", grp), "Action group", grp))
+		return 0;
+	run("DELETE FROM actions WHERE grp = ?", "s", grp);
+	return 1;
+}
+
+int ivadmin_action_group_list(int ctx, int *count, char ***grps, int *rsp)
+{
+	*count = 0;
+	*grps = NULL;
+	CTX(ctx, rsp);
+	names(query("SELECT id FROM action_groups ORDER BY id", NULL), count, grps);
+	return OK(rsp);
+}
+
+/* ---------------------------------------------------------------- POPs */
+
+#define FORBIDDEN 1000
+
+static int pop_set(int ctx, const char *id, const char *sql, const char *fmt, int value, const char *text, int *rsp)
+{
+	CTX(ctx, rsp);
+	return changed(rsp, fmt[0] == 's' ? run(sql, fmt, text, id) : run(sql, fmt, value, id), "POP", id);
+}
+
+int ivadmin_pop_create(int ctx, const char *id, int *rsp)
+{
+	CTX(ctx, rsp);
+	return changed(rsp, run("INSERT INTO pops(id) VALUES(?)", "s", id), "POP", id);
+}
+
+int ivadmin_pop_delete(int ctx, const char *id, int *rsp)
+{
+	CTX(ctx, rsp);
+	if (exists("SELECT name FROM objects WHERE pop = ?", "s", id, NULL))
+		return FAIL(rsp, E_INVALID, "POP %s is attached to an object", id);
+	if (!changed(rsp, run("DELETE FROM pops WHERE id = ?", "s", id), "POP", id))
+		return 0;
+	run("DELETE FROM ipauth WHERE pop = ?", "s", id);
+	return 1;
+}
+
+int ivadmin_pop_list(int ctx, int *count, char ***ids, int *rsp)
+{
+	*count = 0;
+	*ids = NULL;
+	CTX(ctx, rsp);
+	names(query("SELECT id FROM pops ORDER BY id", NULL), count, ids);
+	return OK(rsp);
+}
+
+int ivadmin_pop_find(int ctx, const char *id, int *count, char ***objs, int *rsp)
+{
+	*count = 0;
+	*objs = NULL;
+	CTX(ctx, rsp);
+	if (!exists("SELECT id FROM pops WHERE id = ?", "s", id, NULL))
+		return FAIL(rsp, E_MISSING, "POP %s does not exist", id);
+	names(query("SELECT name FROM objects WHERE pop = ? ORDER BY name", "s", id), count, objs);
+	return OK(rsp);
+}
+
+/* Record columns: id, description, days, start, end, reference, anyother, warn, audit, qop. */
+int ivadmin_pop_get(int ctx, const char *id, int *pop, int *rsp)
+{
+	CTX(ctx, rsp);
+	*pop = first(query("SELECT id, description, days, start, end, reference, anyother, warn, audit, qop"
+		" FROM pops WHERE id = ?", "s", id));
+	return *pop ? OK(rsp) : FAIL(rsp, E_MISSING, "POP %s does not exist", id);
+}
+
+int ivadmin_pop_getid(int pop) { return h(col(pop, 0)); }
+char *ivadmin_pop_getdescription(int pop) { return mstrdup(col(pop, 1)); }
+int ivadmin_pop_getwarnmode(int pop) { return coli(pop, 7); }
+int ivadmin_pop_getauditlevel(int pop) { return coli(pop, 8); }
+char *ivadmin_pop_getqop(int pop) { return mstrdup(col(pop, 9)); }
+
+int ivadmin_pop_gettod(int pop, int *days, int *start, int *end, int *reference)
+{
+	*days = coli(pop, 2);
+	*start = coli(pop, 3);
+	*end = coli(pop, 4);
+	*reference = coli(pop, 5);
+	return 1;
+}
+
+int ivadmin_pop_getanyothernw(int pop, int *level)
+{
+	*level = coli(pop, 6);
+	return 1;
+}
+
+int ivadmin_pop_setdescription(int ctx, const char *id, const char *d, int *rsp)
+{ return pop_set(ctx, id, "UPDATE pops SET description = ? WHERE id = ?", "ss", 0, d, rsp); }
+int ivadmin_pop_setwarnmode(int ctx, const char *id, int mode, int *rsp)
+{ return pop_set(ctx, id, "UPDATE pops SET warn = ? WHERE id = ?", "is", mode != 0, NULL, rsp); }
+int ivadmin_pop_setanyothernw(int ctx, const char *id, int level, int *rsp)
+{ return pop_set(ctx, id, "UPDATE pops SET anyother = ? WHERE id = ?", "is", level, NULL, rsp); }
+int ivadmin_pop_setanyothernw_forbidden(int ctx, const char *id, int *rsp)
+{ return ivadmin_pop_setanyothernw(ctx, id, FORBIDDEN, rsp); }
+
+int ivadmin_pop_setauditlevel(int ctx, const char *id, int level, int *rsp)
+{
+	if (level < 0 || level > 15)
+		return FAIL(rsp, E_INVALID, "Invalid audit level %d", level);
+	return pop_set(ctx, id, "UPDATE pops SET audit = ? WHERE id = ?", "is", level, NULL, rsp);
+}
+
+int ivadmin_pop_setqop(int ctx, const char *id, const char *qop, int *rsp)
+{
+	if (!qop || (strcmp(qop, "none") && strcmp(qop, "integrity") && strcmp(qop, "privacy")))
+		return FAIL(rsp, E_INVALID, "Invalid quality of protection %s", qop ? qop : "");
+	return pop_set(ctx, id, "UPDATE pops SET qop = ? WHERE id = ?", "ss", 0, qop, rsp);
+}
+
+int ivadmin_pop_settod(int ctx, const char *id, int days, int start, int end, int reference, int *rsp)
+{
+	CTX(ctx, rsp);
+	if (days < 0 || days > 127 || start < 0 || start > 1440 || end < 0 || end > 1440 || reference < 0 || reference > 1)
+		return FAIL(rsp, E_INVALID, "Invalid time of day for POP %s", id);
+	return changed(rsp, run("UPDATE pops SET days = ?, start = ?, end = ?, reference = ? WHERE id = ?", "iiiis",
+		days, start, end, reference, id), "POP", id);
+}
+
+/* The entries in three malloc'd arrays, which the runtime copies and frees. */
+int ivadmin_pop_getipauth(int pop, int *count, int64_t **networks, int64_t **netmasks, int **levels)
+{
+	rows r = query("SELECT network, netmask, level FROM ipauth WHERE pop = ? ORDER BY network, netmask", "s", col(pop, 0));
+	int i;
+	*count = r.count;
+	*networks = malloc((r.count + 1) * sizeof(int64_t));
+	*netmasks = malloc((r.count + 1) * sizeof(int64_t));
+	*levels = malloc((r.count + 1) * sizeof(int));
+	for (i = 0; i < r.count; i++) {
+		char **row = (char **)r.cell[i];
+		(*networks)[i] = atoll(row[0]);
+		(*netmasks)[i] = atoll(row[1]);
+		(*levels)[i] = atoi(row[2]);
+	}
+	drop(r);
+	return 1;
+}
+
+int ivadmin_pop_setipauth(int ctx, const char *id, int64_t network, int64_t netmask, int level, int *rsp)
+{
+	char sql[] = "INSERT OR REPLACE INTO ipauth(pop, network, netmask, level) VALUES(?, ?, ?, ?)";
+	CTX(ctx, rsp);
+	if (!exists("SELECT id FROM pops WHERE id = ?", "s", id, NULL))
+		return FAIL(rsp, E_MISSING, "POP %s does not exist", id);
+	run(sql, "slli", id, network, netmask, level);
+	return OK(rsp);
+}
+
+int ivadmin_pop_setipauth_forbidden(int ctx, const char *id, int64_t network, int64_t netmask, int *rsp)
+{ return ivadmin_pop_setipauth(ctx, id, network, netmask, FORBIDDEN, rsp); }
+
+int ivadmin_pop_removeipauth(int ctx, const char *id, const char *network, const char *netmask, int *rsp)
+{
+	struct in_addr net, mask;
+	CTX(ctx, rsp);
+	if (!network || !netmask || inet_pton(AF_INET, network, &net) != 1 || inet_pton(AF_INET, netmask, &mask) != 1)
+		return FAIL(rsp, E_INVALID, "Invalid network %s/%s", network ? network : "", netmask ? netmask : "");
+	return changed(rsp, run("DELETE FROM ipauth WHERE pop = ? AND network = ? AND netmask = ?", "sll",
+		id, (int64_t)ntohl(net.s_addr), (int64_t)ntohl(mask.s_addr)), "IP auth entry", network);
+}
+
+/* ---------------------------------------------------------------- authorization rules */
+
+int ivadmin_authzrule_create(int ctx, const char *id, const char *desc, const char *text, const char *reason, int *rsp)
+{
+	CTX(ctx, rsp);
+	if (!text || !*text)
+		return FAIL(rsp, E_INVALID, "Rule %s has no rule text", id);
+	return changed(rsp, run("INSERT INTO rules(id, description, text, reason) VALUES(?, ?, ?, ?)", "ssss",
+		id, desc, text, reason), "Rule", id);
+}
+
+int ivadmin_authzrule_delete(int ctx, const char *id, int *rsp)
+{
+	CTX(ctx, rsp);
+	if (exists("SELECT name FROM objects WHERE rule = ?", "s", id, NULL))
+		return FAIL(rsp, E_INVALID, "Rule %s is attached to an object", id);
+	return changed(rsp, run("DELETE FROM rules WHERE id = ?", "s", id), "Rule", id);
+}
+
+int ivadmin_authzrule_list(int ctx, int *count, char ***ids, int *rsp)
+{
+	*count = 0;
+	*ids = NULL;
+	CTX(ctx, rsp);
+	names(query("SELECT id FROM rules ORDER BY id", NULL), count, ids);
+	return OK(rsp);
+}
+
+int ivadmin_authzrule_get(int ctx, const char *id, int *rule, int *rsp)
+{
+	CTX(ctx, rsp);
+	*rule = first(query("SELECT id, description, text, reason FROM rules WHERE id = ?", "s", id));
+	return *rule ? OK(rsp) : FAIL(rsp, E_MISSING, "Rule %s does not exist", id);
+}
+
+int ivadmin_authzrule_getid(int rule) { return h(col(rule, 0)); }
+char *ivadmin_authzrule_getdescription(int rule) { return mstrdup(col(rule, 1)); }
+char *ivadmin_authzrule_getruletext(int rule) { return mstrdup(col(rule, 2)); }
+char *ivadmin_authzrule_getfailreason(int rule) { return mstrdup(col(rule, 3)); }
+
+static int rule_set(int ctx, const char *id, const char *sql, const char *value, int *rsp)
+{
+	CTX(ctx, rsp);
+	return changed(rsp, run(sql, "ss", value, id), "Rule", id);
+}
+
+int ivadmin_authzrule_setdescription(int ctx, const char *id, const char *v, int *rsp)
+{ return rule_set(ctx, id, "UPDATE rules SET description = ? WHERE id = ?", v, rsp); }
+int ivadmin_authzrule_setruletext(int ctx, const char *id, const char *v, int *rsp)
+{
+	if (!v || !*v)
+		return FAIL(rsp, E_INVALID, "Rule %s has no rule text", id);
+	return rule_set(ctx, id, "UPDATE rules SET text = ? WHERE id = ?", v, rsp);
+}
+int ivadmin_authzrule_setfailreason(int ctx, const char *id, const char *v, int *rsp)
+{ return rule_set(ctx, id, "UPDATE rules SET reason = ? WHERE id = ?", v, rsp); }
+
+/* ---------------------------------------------------------------- SSO resources and credentials */
+
+int ivadmin_ssoweb_create(int ctx, const char *id, const char *desc, int *rsp)
+{
+	CTX(ctx, rsp);
+	return changed(rsp, run("INSERT INTO ssoweb(id, description) VALUES(?, ?)", "ss", id, desc), "SSO resource", id);
+}
+
+int ivadmin_ssoweb_delete(int ctx, const char *id, int *rsp)
+{
+	CTX(ctx, rsp);
+	if (!changed(rsp, run("DELETE FROM ssoweb WHERE id = ?", "s", id), "SSO resource", id))
+		return 0;
+	run("DELETE FROM ssocreds WHERE target = ?", "s", id);
+	return 1;
+}
+
+int ivadmin_ssoweb_list(int ctx, int *count, char ***ids, int *rsp)
+{
+	*count = 0;
+	*ids = NULL;
+	CTX(ctx, rsp);
+	names(query("SELECT id FROM ssoweb ORDER BY id", NULL), count, ids);
+	return OK(rsp);
+}
+
+int ivadmin_ssoweb_get(int ctx, const char *id, int *web, int *rsp)
+{
+	CTX(ctx, rsp);
+	*web = first(query("SELECT id, description FROM ssoweb WHERE id = ?", "s", id));
+	return *web ? OK(rsp) : FAIL(rsp, E_MISSING, "SSO resource %s does not exist", id);
+}
+
+char *ivadmin_ssoweb_getdescription(int web) { return mstrdup(col(web, 1)); }
+
+int ivadmin_ssocred_create(int ctx, const char *target, int type, const char *user, const char *ssouser,
+	const char *ssopwd, int *rsp)
+{
+	CTX(ctx, rsp);
+	if (!exists("SELECT id FROM ssoweb WHERE id = ?", "s", target, NULL))
+		return FAIL(rsp, E_MISSING, "SSO resource %s does not exist", target);
+	if (!exists("SELECT id FROM users WHERE id = ? AND am = 1", "s", user, NULL))
+		return FAIL(rsp, E_MISSING, "User %s does not exist", user);
+	return changed(rsp, run("INSERT INTO ssocreds(target, type, usr, ssouser, ssopwd) VALUES(?, ?, ?, ?, ?)", "sisss",
+		target, type, user, ssouser, ssopwd), "SSO credential", target);
+}
+
+int ivadmin_ssocred_delete(int ctx, const char *target, int type, const char *user, int *rsp)
+{
+	CTX(ctx, rsp);
+	return changed(rsp, run("DELETE FROM ssocreds WHERE target = ? AND type = ? AND usr = ?", "sis",
+		target, type, user), "SSO credential", target);
+}
+
+int ivadmin_ssocred_set(int ctx, const char *target, int type, const char *user, const char *ssouser,
+	const char *ssopwd, int *rsp)
+{
+	CTX(ctx, rsp);
+	return changed(rsp, run("UPDATE ssocreds SET ssouser = ?, ssopwd = ? WHERE target = ? AND type = ? AND usr = ?",
+		"sssis", ssouser, ssopwd, target, type, user), "SSO credential", target);
+}
+
+/* Record columns: target, SSO user, SSO password. */
+int ivadmin_ssocred_get(int ctx, const char *target, int type, const char *user, int *cred, int *rsp)
+{
+	CTX(ctx, rsp);
+	*cred = first(query("SELECT target, ssouser, ssopwd FROM ssocreds WHERE target = ? AND type = ? AND usr = ?",
+		"sis", target, type, user));
+	return *cred ? OK(rsp) : FAIL(rsp, E_MISSING, "SSO credential %s for %s does not exist", target, user);
+}
+
+char *ivadmin_ssocred_getid(int cred) { return mstrdup(col(cred, 0)); }
+char *ivadmin_ssocred_getssouser(int cred) { return mstrdup(col(cred, 1)); }
+char *ivadmin_ssocred_getssopassword(int cred) { return mstrdup(col(cred, 2)); }
+
+int ivadmin_ssocred_list(int ctx, const char *user, int *count, int **creds, int *rsp)
+{
+	rows r;
+	int i;
+	*count = 0;
+	*creds = NULL;
+	CTX(ctx, rsp);
+	if (!exists("SELECT id FROM users WHERE id = ? AND am = 1", "s", user, NULL))
+		return FAIL(rsp, E_MISSING, "User %s does not exist", user);
+	r = query("SELECT target, ssouser, ssopwd FROM ssocreds WHERE usr = ? ORDER BY target", "s", user);
+	*count = r.count;
+	*creds = amalloc((r.count ? r.count : 1) * sizeof(int));
+	for (i = 0; i < r.count; i++)
+		(*creds)[i] = h(r.cell[i]);
+	free(r.cell);
+	return OK(rsp);
+}
+
+/* ---------------------------------------------------------------- domains */
+
+int ivadmin_domain_create(int ctx, const char *id, const char *admin, const char *pwd, const char *desc, int *rsp)
+{
+	CTX(ctx, rsp);
+	if (!admin || !*admin || !pwd || !*pwd)
+		return FAIL(rsp, E_INVALID, "Domain %s needs an administrator and a password", id);
+	return changed(rsp, run("INSERT INTO domains(id, admin, pwd, description) VALUES(?, ?, ?, ?)", "ssss",
+		id, admin, pwd, desc), "Domain", id);
+}
+
+int ivadmin_domain_delete(int ctx, const char *id, int registry, int *rsp)
+{
+	CTX(ctx, rsp);
+	if (id && !strcmp(id, "Default"))
+		return FAIL(rsp, E_INVALID, "The Default domain cannot be deleted");
+	return changed(rsp, run("DELETE FROM domains WHERE id = ?", "s", id), "Domain", id);
+}
+
+int ivadmin_domain_get(int ctx, const char *id, int *domain, int *rsp)
+{
+	*domain = 0;
+	CTX(ctx, rsp);
+	*domain = first(query("SELECT id, description FROM domains WHERE id = ?", "s", id));
+	return *domain ? OK(rsp) : FAIL(rsp, E_MISSING, "Domain %s does not exist", id);
+}
+
+char *ivadmin_domain_getid(int domain) { return mstrdup(col(domain, 0)); }
+char *ivadmin_domain_getdescription(int domain) { return mstrdup(col(domain, 1)); }
+
+int ivadmin_domain_setdescription(int ctx, const char *id, const char *desc, int *rsp)
+{
+	CTX(ctx, rsp);
+	return changed(rsp, run("UPDATE domains SET description = ? WHERE id = ?", "ss", desc, id), "Domain", id);
+}
+
+int ivadmin_domain_list(int ctx, int *count, char ***ids, int *rsp)
+{
+	*count = 0;
+	*ids = NULL;
+	CTX(ctx, rsp);
+	names(query("SELECT id FROM domains ORDER BY id", NULL), count, ids);
+	return OK(rsp);
+}
+
+/*
+ * ---------------------------------------------------------------- servers
+ * A server that commands other servers is not rebuilt: configuring records a server named
+ * application-host, and replicate and tasks answer for a recorded server only.
+ */
+
+int ivadmin_cfg_configureserver2(int ctx, const char *cfg, const char *kdb, const char *app, const char *host,
+	int mode, const char *pwd, int listen, int port, int refresh, int kdblife, int ssltimeout,
+	const char *cert, const char *aznhost, int *rsp)
+{
+	char id[1024];
+	CTX(ctx, rsp);
+	if (!app || !*app || !host || !*host)
+		return FAIL(rsp, E_INVALID, "A server needs an application name and a host name");
+	snprintf(id, sizeof id, "%s-%s", app, host);
+	return changed(rsp, run("INSERT INTO servers(id, app, host, mode, port) VALUES(?, ?, ?, ?, ?)", "sssii",
+		id, app, host, mode, listen ? port : 0), "Server", id);
+}
+
+int ivadmin_cfg_unconfigureserver(int ctx, const char *cfg, const char *app, const char *host, int *rsp)
+{
+	char id[1024];
+	CTX(ctx, rsp);
+	snprintf(id, sizeof id, "%s-%s", app ? app : "", host ? host : "");
+	return changed(rsp, run("DELETE FROM servers WHERE id = ?", "s", id), "Server", id);
+}
+
+int ivadmin_server_replicate(int ctx, const char *server, int *rsp)
+{
+	CTX(ctx, rsp);
+	if (!exists("SELECT id FROM servers WHERE id = ?", "s", server, NULL))
+		return FAIL(rsp, E_MISSING, "Server %s does not exist", server ? server : "");
+	return OK(rsp);
+}
+
+int ivadmin_server_performtask(int ctx, const char *server, const char *task, int in, int out, int *count,
+	char ***results, int *rsp)
+{
+	char line[2048];
+	*count = 0;
+	*results = NULL;
+	CTX(ctx, rsp);
+	if (!exists("SELECT id FROM servers WHERE id = ?", "s", server, NULL))
+		return FAIL(rsp, E_MISSING, "Server %s does not exist", server ? server : "");
+	snprintf(line, sizeof line, "%s: %s done", server, task ? task : "");
+	*count = 1;
+	*results = amalloc(sizeof(char *));
+	(*results)[0] = astrdup(line);
 	return OK(rsp);
 }
