@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using IBM.Taltavel.AccessManager.Admin;
+using IBM.Taltavel.AccessManager.Azn;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -22,6 +23,16 @@ namespace IBM.Taltavel.AccessManager.Tests
 			Environment.SetEnvironmentVariable("PDADMIN_STORE", file);
 			Environment.SetEnvironmentVariable("PDADMIN_SEC_MASTER_PASSWORD", Password);
 			Ctx = new AdminContext("sec_master", Password);
+		}
+
+		/// <summary>
+		/// Initialises the authorization client as sec_master on this store.
+		/// </summary>
+		public void InitAzn()
+		{
+			string cfg = Path.GetTempFileName();
+			File.WriteAllText(cfg, "# the identity that policy is read with\nuser = sec_master\npassword = " + Password + "\n");
+			AznClient.Initialize(cfg);
 		}
 
 		public void Dispose()

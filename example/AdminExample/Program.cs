@@ -1,5 +1,9 @@
 using System;
+using System.Collections;
+using System.IO;
 using IBM.Taltavel.AccessManager.Admin;
+using IBM.Taltavel.AccessManager.Azn;
+using IBM.Taltavel.AccessManager.Net;
 
 namespace AdminExample
 {
@@ -31,6 +35,25 @@ namespace AdminExample
 				Console.WriteLine("acl sales-acl: group sales " + acl.GetGroup(ctx, "sales"));
 				Console.WriteLine("object " + obj.Id + ": acl " + obj.GetAclId(ctx) + ", inject_iv_user="
 					+ String.Join(",", obj.GetAttributeValues(ctx, "inject_iv_user")));
+
+				// A role check: jdoe is made a Manager in the Sales role context.
+				string aznConfig = Path.GetTempFileName();
+				File.WriteAllText(aznConfig, "user = sec_master\npassword = " + password + "\n");
+				AznClient.Initialize(aznConfig);
+				AuthorizationRoleProvider roles = new AuthorizationRoleProvider();
+				Hashtable cfg = new Hashtable();
+				cfg["roleDnPrefix"] = "cn=";
+				cfg["roleDnSuffix"] = ",o=example";
+				roles.SetConfigData(cfg);
+				roles.CreateRoleContext(ctx, "Sales");
+				roles.CreateRole(ctx, "Sales", "Manager");
+				roles.AddRoleMembers(ctx, new string[] { "jdoe" }, "Sales", "Manager");
+				RoleProvider.SetActive(ctx, "IBM.Taltavel.AccessManager.Net.AuthorizationRoleProvider", "Sales");
+				foreach (string user in new string[] { "jdoe", "sec_master" })
+				{
+					AccessManagerPrincipal principal = new AccessManagerPrincipal(new AccessManagerIdentity(new Creds(user)));
+					Console.WriteLine(user + " IsInRole(Manager): " + principal.IsInRole("Manager"));
+				}
 				try
 				{
 					User.Create(ctx, "jdoe", "cn=jdoe,o=example", "John", "Doe", "jdoe-pass1", false, false);
