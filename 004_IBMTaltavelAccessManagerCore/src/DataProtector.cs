@@ -30,6 +30,17 @@ namespace IBM.Taltavel.AccessManager.Core
 		}
 
 		/// <summary>
+		/// Encrypts and Base64-encodes a value, for the set-up that writes the settings.
+		/// </summary>
+		/// <param name="value">The plain value.</param>
+		/// <returns>The encrypted value in Base64.</returns>
+		public string EncryptAndEncodeString(string value)
+		{
+			return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), entropy,
+				DataProtectionScope.LocalMachine));
+		}
+
+		/// <summary>
 		/// Base64-decodes and decrypts a value.
 		/// </summary>
 		/// <param name="value">The encrypted value in Base64.</param>
