@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using IBM.Taltavel.AccessManager.Admin;
 using IBM.Taltavel.AccessManager.Azn;
 using Xunit;
 
@@ -130,6 +131,35 @@ namespace IBM.Taltavel.AccessManager.Tests
 				Response r = host.Get("/Default.aspx", "iv-user", "root");
 				Assert.Contains("user: root", r.Body);
 				Assert.Contains("principal: System.Security.Principal.WindowsPrincipal", r.Body);
+			}
+		}
+
+		[Fact]
+		public void ProxyInjectsHeadersAndTokenManagerSignsIn()
+		{
+			using (WebHost host = new WebHost(Module, "wseSetCurrentPrincipal=true"))
+			{
+				string echo = host.Get("/Proxy.aspx", "iv-user", "carol").Body;
+				Assert.Contains("iv-user=carol\n", echo);
+				Assert.Contains("via=\n", echo);
+				Assert.Contains("Authorization=" + WebHost.Basic("carol", "unused") + "\n", echo);
+				string pac = echo.Split('\n')[1].Substring("iv-creds=".Length);
+				Assert.True(new Creds(new Pac(pac)).ContainsGroup("AMNET-Sales-Manager"));
+				Assert.Contains("refused: GetWebRequest(): user is not permitted", host.Get("/Proxy.aspx", "iv-user", "dan").Body);
+
+				// The settings are cached per proxy key: a changed attribute is not read again.
+				Environment.SetEnvironmentVariable("PDADMIN_STORE", host.Deploy + "/policy.db");
+				using (AdminContext c = new AdminContext("sec_master", Store.Password))
+				{
+					new ProtObj(c, "/AMNET/WebServiceProxy").SetAttribute(c, "inject_iv_creds", "false");
+				}
+				Assert.Contains("iv-creds=UE", host.Get("/Proxy.aspx", "iv-user", "carol").Body);
+
+				string token = host.Get("/Token.aspx?user=carol&password=carol-pass1", "iv-user", "dan").Body;
+				Assert.Contains("principal: IBM.Taltavel.AccessManager.Net.AccessManagerPrincipal carol", token);
+				Assert.Contains("thread: carol", token);
+				Assert.Contains("refused: Authentication failed", host.Get("/Token.aspx?user=carol&password=bad", "iv-user", "dan").Body);
+				Assert.Contains("refused: Only plain text", host.Get("/Token.aspx?user=carol&password=carol-pass1&hashed=1", "iv-user", "dan").Body);
 			}
 		}
 

@@ -17,11 +17,11 @@ make -s -C "$top/stubs/secur32"
 dotnet build -nologo -v q "$here/setup/WebAppSetup.csproj" >/dev/null
 rm -rf "$deploy"
 mkdir -p "$deploy/bin"
-cp "$here"/*.aspx "$here"/*.asmx "$here/Web.config" "$deploy/" 2>/dev/null || true
+cp -r "$here"/*.aspx "$here"/*.asmx "$here/App_Code" "$here/Web.config" "$deploy/"
 cp "$here"/setup/bin/Debug/net48/*.dll "$here"/setup/bin/Debug/net48/WebAppSetup.exe "$deploy/bin/"
 export LD_LIBRARY_PATH="$top/stubs/pdadminapi:$top/stubs/secur32"
 export PDADMIN_STORE="$deploy/policy.db"
-mono "$deploy/bin/WebAppSetup.exe" "$deploy"
+mono "$deploy/bin/WebAppSetup.exe" "$deploy" "$port"
 
 cat > "$deploy/nginx.conf" <<CONF
 daemon off;

@@ -40,6 +40,21 @@ namespace WebAppSetup
 				Acl.Create(ctx, "trust");
 				new Acl(ctx, "trust").SetUnauth(ctx, "[AMNET]t");
 				new ProtObj(ctx, "/AMNET/TrustedWindowsDomains/CORP").AttachAcl(ctx, "trust");
+
+				// The web service proxy: carol may use EchoService; each level sets headers to inject.
+				string proxy = "/AMNET/WebServiceProxy";
+				string port = proxy + "/EchoService/127.0.0.1/" + args[1];
+				ProtObj.Create(ctx, proxy, 15, "web service proxies");
+				ProtObj.Create(ctx, proxy + "/EchoService", 15, "the echo service");
+				ProtObj.Create(ctx, port, 15, "the echo service on this host");
+				Acl.Create(ctx, "proxy");
+				new Acl(ctx, "proxy").SetUser(ctx, "carol", "[AMNET]p");
+				new ProtObj(ctx, proxy).AttachAcl(ctx, "proxy");
+				new ProtObj(ctx, proxy).SetAttribute(ctx, "inject_iv_user", "true");
+				new ProtObj(ctx, proxy).SetAttribute(ctx, "inject_via_header", "true");
+				new ProtObj(ctx, proxy + "/EchoService").SetAttribute(ctx, "inject_via_header", "false");
+				new ProtObj(ctx, proxy + "/EchoService").SetAttribute(ctx, "inject_iv_creds", "true");
+				new ProtObj(ctx, port).SetAttribute(ctx, "inject_ba_user_name", "true");
 			}
 			File.WriteAllText(Path.Combine(deploy, "azn.conf"), "user = sec_master\npassword = " + password + "\n");
 
