@@ -26,6 +26,7 @@ namespace IBM.Taltavel.AccessManager.Tests
 				Action[] amnet = Action.ListInGroup(c, "AMNET");
 				Assert.Equal("m,p", amnet[0].Id + "," + amnet[1].Id);
 				Assert.Equal("AMNET", amnet[1].GroupName);
+				Assert.Equal("proxy/AMNET", amnet[1].GetDescription(c) + "/" + amnet[1].GetType(c));
 				Assert.False(Action.Exists(c, "AMNET", "k"));
 				Assert.Throws<AdminException>(() => Action.CreateInGroup(c, "m", "again", "AMNET", "AMNET"));
 				Assert.Throws<AdminException>(() => Action.Create(c, "long", "not one letter", "Custom"));
@@ -165,6 +166,8 @@ namespace IBM.Taltavel.AccessManager.Tests
 					Assert.True(Domain.Exists(admin, "Sales"));
 				}
 				Assert.Throws<AdminException>(() => new AdminContext("sales_admin", "wrong", "Sales"));
+				Domain.Create(c, "Apac", "apac_admin", "apac-pw1", null);
+				Assert.Throws<AdminException>(() => new AdminContext("sales_admin", "sales-pw1", "Apac"));
 				Assert.Throws<AdminException>(() => new AdminContext("sales_admin", "sales-pw1", "Nowhere"));
 				Assert.Throws<AdminException>(() => Domain.Create(c, "Sales", "x", "y", null));
 				Domain.Delete(c, "Sales", true);

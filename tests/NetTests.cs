@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using IBM.Taltavel.AccessManager.Admin;
 using IBM.Taltavel.AccessManager.Azn;
@@ -122,8 +121,8 @@ namespace IBM.Taltavel.AccessManager.Tests
 				Assert.Throws<AccessManagerException>(() => provider.CreateRole(c, "Nowhere", "Boss"));
 				Assert.Throws<AccessManagerException>(() => provider.CreateRoleContext(c, "Bad Name"));
 				Assert.Throws<AccessManagerException>(() => provider.IsUserInRole(new Creds("gina"), "Sales", "Bad/Role"));
-				Assert.IsType<AccessManagerException>(Assert.Throws<TargetInvocationException>(() =>
-					RoleProvider.SetActive(c, "IBM.Taltavel.AccessManager.Net.AuthorizationRoleProvider", "Nowhere")).InnerException);
+				Assert.Throws<AccessManagerException>(() =>
+					RoleProvider.SetActive(c, "IBM.Taltavel.AccessManager.Net.AuthorizationRoleProvider", "Nowhere"));
 
 				provider.RemoveRoleMembers(c, new[] { "gina" }, "Sales", "Manager");
 				Assert.False(RoleProvider.Active.IsUserInRole(new Creds("gina"), "Manager"));
@@ -158,11 +157,12 @@ namespace IBM.Taltavel.AccessManager.Tests
 				RoleProvider.SetActive(c, "IBM.Taltavel.AccessManager.Net.GroupRoleProvider", "Ops");
 				AccessManagerPrincipal ivan = new AccessManagerPrincipal(new AccessManagerIdentity(new Creds("ivan")));
 				Assert.True(ivan.IsInRole("Admin"));
+				Assert.Equal(new[] { "Admin", "Viewer" }, RoleProvider.Active.GetAllRoles(c, ""));
 				Assert.False(ivan.IsInRole("Viewer"));
 				Assert.Equal(new[] { "Admin" }, provider.GetUserRoles(c, new Creds("ivan"), "Ops"));
 				Assert.Throws<AccessManagerException>(() => provider.CreateRole(c, "Ops", "Admin"));
-				Assert.IsType<AccessManagerException>(Assert.Throws<TargetInvocationException>(() =>
-					RoleProvider.SetActive(c, "IBM.Taltavel.AccessManager.Net.GroupRoleProvider", "Dev")).InnerException);
+				Assert.Throws<AccessManagerException>(() =>
+					RoleProvider.SetActive(c, "IBM.Taltavel.AccessManager.Net.GroupRoleProvider", "Dev"));
 				provider.RemoveRoleMembers(c, new[] { "ivan" }, "Ops", "Admin");
 				Assert.False(RoleProvider.Active.IsUserInRole(new Creds("ivan"), "Admin"));
 				provider.DeleteRole(c, "Ops", "Viewer");
@@ -205,6 +205,9 @@ namespace IBM.Taltavel.AccessManager.Tests
 		[DllImport("libc")]
 		private static extern int seteuid(int uid);
 
+		[DllImport("libc")]
+		private static extern int setfsuid(int uid);
+
 		[Fact]
 		public void IdentityFromTheWindowsLogin()
 		{
@@ -219,6 +222,8 @@ namespace IBM.Taltavel.AccessManager.Tests
 				store.InitAzn();
 				MakeUser(c, "alice@CORP", "staff");
 				Assert.Equal(0, seteuid(uid));
+				// Files are still read as root, so the stand-ins load wherever the checkout lies.
+				setfsuid(0);
 				try
 				{
 					Assert.Throws<AccessManagerException>(() => new AccessManagerIdentity());

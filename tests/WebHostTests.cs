@@ -137,7 +137,8 @@ namespace IBM.Taltavel.AccessManager.Tests
 		[Fact]
 		public void ProxyInjectsHeadersAndTokenManagerSignsIn()
 		{
-			using (WebHost host = new WebHost(Module, "wseSetCurrentPrincipal=true"))
+			// A role context that does not exist leaves the previous role provider active.
+			using (WebHost host = new WebHost(Module, "wseSetCurrentPrincipal=true;roleContext=Nowhere"))
 			{
 				string echo = host.Get("/Proxy.aspx", "iv-user", "carol").Body;
 				Assert.Contains("iv-user=carol\n", echo);

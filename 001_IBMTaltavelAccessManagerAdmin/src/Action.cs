@@ -347,7 +347,8 @@ namespace IBM.Taltavel.AccessManager.Admin
             int count;
 
             //This function will allocate memory for us so we need to free it
-            int rc = ivadmin_action_list(ctxt.GetContext(),
+            int rc = ivadmin_action_list_in_group(ctxt.GetContext(),
+                                        groupname,
                                         out count,
                                         out actionsList,
                                         out rsp);
@@ -383,7 +384,8 @@ namespace IBM.Taltavel.AccessManager.Admin
             int* actionsList;
             int count;
 
-            int rc = ivadmin_action_list(ctxt.GetContext(),
+            int rc = ivadmin_action_list_in_group(ctxt.GetContext(),
+                                        groupname,
                                         out count,
                                         out actionsList,
                                         out rsp);

@@ -286,7 +286,7 @@ namespace IBM.Taltavel.AccessManager.Net
             //
             // Strip the workspace context from the start of each role name.
             //
-            if (roles != null && String.IsNullOrEmpty(roleContext) == false)
+            if (roles != null && (String.IsNullOrEmpty(roleContext) == false || String.IsNullOrEmpty(CurrentRoleContext) == false))
             {
                 // Names are rewritten in place; a name without a '/' after the first character is
                 // skipped and leaves its slot to be overwritten by a later entry, so trailing

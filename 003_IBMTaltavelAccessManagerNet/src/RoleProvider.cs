@@ -44,7 +44,10 @@ namespace IBM.Taltavel.AccessManager.Net
       Type theType = Type.GetType( className );
       // Constructor arguments are passed as ctxt then roleContext, matching
       // IRoleProvider(AdminContext, string).
-      IRoleProvider provider = (IRoleProvider)System.Activator.CreateInstance( theType, new object[] {ctxt, roleContext} );
+      // A constructor's exception (such as a missing role context) reaches the caller unwrapped.
+      IRoleProvider provider;
+      try { provider = (IRoleProvider)System.Activator.CreateInstance( theType, new object[] {ctxt, roleContext} ); }
+      catch (System.Reflection.TargetInvocationException e) { throw e.InnerException; }
       activeProvider = provider;
       AMTrace.Trace("amnet.net", TraceLevel.Info, "Role provider is "+className+", initialised with role context: "+roleContext);
     }

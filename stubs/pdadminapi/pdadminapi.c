@@ -358,6 +358,7 @@ static int valid(int ctx, int *rsp)
 int ivadmin_context_createdefault2(const char *user, const char *pwd, const char *domain, int *ctx, int *rsp)
 {
 	context *c;
+	int record = 0;
 	*ctx = 0;
 	if (!domain || !strcmp(domain, "Default")) {
 		if (!exists("SELECT id FROM users WHERE id = ? AND pwd = ? AND am = 1 AND account_valid = 1",
@@ -365,9 +366,11 @@ int ivadmin_context_createdefault2(const char *user, const char *pwd, const char
 			return FAIL(rsp, E_AUTH, "Login failed for %s: unknown user, wrong password or invalid account", user ? user : "");
 	} else if (!exists("SELECT id FROM domains WHERE id = ?", "s", domain, NULL)) {
 		return FAIL(rsp, E_MISSING, "Domain %s does not exist", domain);
-	} else if (!exists("SELECT id FROM domains WHERE admin = ? AND pwd = ?", "ss", user ? user : "", pwd ? pwd : "")) {
+	} else if (!(record = first(query("SELECT id FROM domains WHERE id = ? AND admin = ? AND pwd = ?", "sss",
+			domain, user ? user : "", pwd ? pwd : "")))) {
 		return FAIL(rsp, E_AUTH, "Login to domain %s failed for %s", domain, user ? user : "");
 	}
+	ivadmin_free(ptr(record));
 	c = amalloc(sizeof(context));
 	c->magic = CONTEXT_MAGIC;
 	c->last = time(NULL);
