@@ -67,13 +67,13 @@ namespace IBM.Taltavel.AccessManager.Tests
 				Assert.Throws<AdminException>(() => pop.SetQualityOfProtection(c, "secret"));
 
 				IPAuth lan = new IPAuth();
-				lan.Network.Network.AddressDottedDecimal = "192.168.0.0";
-				lan.Network.Netmask.AddressDottedDecimal = "255.255.0.0";
+				lan.Network.Network.Address = 0xC0A80000;
+				lan.Network.Netmask.Address = 0xFFFF0000;
 				lan.AuthnLevel = 1;
 				pop.SetIPAuth(c, lan);
 				IPNetwork banned = new IPNetwork();
-				banned.Network.AddressDottedDecimal = "10.9.0.0";
-				banned.Netmask.AddressDottedDecimal = "255.255.255.0";
+				banned.Network.Address = 0x0A090000;
+				banned.Netmask.Address = 0xFFFFFF00;
 				pop.SetIPAuthForbidden(c, banned);
 				IPAuth[] entries = pop.ListIPAuth(c);
 				Assert.Equal(2, entries.Length);

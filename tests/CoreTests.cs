@@ -87,15 +87,15 @@ namespace IBM.Taltavel.AccessManager.Tests
 		public void IPNetworkDottedDecimal()
 		{
 			IPNetwork a = new IPNetwork();
-			a.Network.AddressDottedDecimal = "10.1.2.0";
+			a.Network.Address = 0x0A010200;
 			a.Netmask.Address = 0xFFFFFF00;
-			Assert.Equal(0x0A010200, a.Network.Address);
+			Assert.Equal("10.1.2.0", a.Network.AddressDottedDecimal);
 			Assert.Equal("255.255.255.0", a.Netmask.AddressDottedDecimal);
 			IPNetwork b = new IPNetwork();
 			b.Network.Address = 0x0A010200;
-			b.Netmask.AddressDottedDecimal = "255.255.255.0";
+			b.Netmask.Address = 0xFFFFFF00;
 			Assert.True(a.Equals(b));
-			b.Netmask.AddressDottedDecimal = "255.255.0.0";
+			b.Netmask.Address = 0xFFFF0000;
 			Assert.False(a.Equals(b));
 		}
 	}

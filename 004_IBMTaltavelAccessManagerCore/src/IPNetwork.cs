@@ -1,5 +1,3 @@
-using System;
-
 namespace IBM.Taltavel.AccessManager.Core
 {
 	/// <summary>
@@ -27,20 +25,6 @@ namespace IBM.Taltavel.AccessManager.Core
 			{
 				return ((address >> 24) & 0xFF) + "." + ((address >> 16) & 0xFF) + "."
 					+ ((address >> 8) & 0xFF) + "." + (address & 0xFF);
-			}
-			set
-			{
-				string[] octets = value.Split('.');
-				if (octets.Length != 4)
-				{
-					throw new AccessManagerException("Invalid IP address (" + value + ").");
-				}
-				long result = 0;
-				for (int i = 0; i < 4; i++)
-				{
-					result = (result << 8) | Byte.Parse(octets[i]);
-				}
-				address = result;
 			}
 		}
 	}

@@ -630,8 +630,6 @@ int ivadmin_acl_get(int ctx, const char *id, int *acl, int *rsp)
 	return *acl ? OK(rsp) : FAIL(rsp, E_MISSING, "ACL %s does not exist", id);
 }
 
-int ivadmin_acl_getid(int acl) { return h(col(acl, 0)); }
-
 static int acl_set(int ctx, const char *id, const char *kind, const char *name, const char *perms, int *rsp)
 {
 	CTX(ctx, rsp);
@@ -1043,7 +1041,6 @@ int ivadmin_pop_get(int ctx, const char *id, int *pop, int *rsp)
 	return *pop ? OK(rsp) : FAIL(rsp, E_MISSING, "POP %s does not exist", id);
 }
 
-int ivadmin_pop_getid(int pop) { return h(col(pop, 0)); }
 char *ivadmin_pop_getdescription(int pop) { return mstrdup(col(pop, 1)); }
 int ivadmin_pop_getwarnmode(int pop) { return coli(pop, 7); }
 int ivadmin_pop_getauditlevel(int pop) { return coli(pop, 8); }
@@ -1173,7 +1170,6 @@ int ivadmin_authzrule_get(int ctx, const char *id, int *rule, int *rsp)
 	return *rule ? OK(rsp) : FAIL(rsp, E_MISSING, "Rule %s does not exist", id);
 }
 
-int ivadmin_authzrule_getid(int rule) { return h(col(rule, 0)); }
 char *ivadmin_authzrule_getdescription(int rule) { return mstrdup(col(rule, 1)); }
 char *ivadmin_authzrule_getruletext(int rule) { return mstrdup(col(rule, 2)); }
 char *ivadmin_authzrule_getfailreason(int rule) { return mstrdup(col(rule, 3)); }

@@ -10,8 +10,8 @@ using IBM.Taltavel.AccessManager.Net;
 namespace WebAppSetup
 {
 	/// <summary>
-	/// Prepares a deployed copy of the example web app: the store's users, groups, roles and trust
-	/// objects, the authorization client's configuration, and Web.config's settings.
+	/// Prepares a deployed copy of the example web app: the store's users, groups, roles and web
+	/// service proxy objects, the authorization client's configuration, and Web.config's settings.
 	/// </summary>
 	public class Program
 	{
@@ -36,10 +36,6 @@ namespace WebAppSetup
 				groups.SetConfigData(cfg);
 				groups.CreateRole(ctx, "Ops", "Admin");
 				groups.AddRoleMembers(ctx, new string[] { "carol" }, "Ops", "Admin");
-				TrustedWindowsDomains.AddTrust(ctx, "CORP");
-				Acl.Create(ctx, "trust");
-				new Acl(ctx, "trust").SetUnauth(ctx, "[AMNET]t");
-				new ProtObj(ctx, "/AMNET/TrustedWindowsDomains/CORP").AttachAcl(ctx, "trust");
 
 				// The web service proxy: carol may use EchoService; each level sets headers to inject.
 				string proxy = "/AMNET/WebServiceProxy";
