@@ -50,6 +50,17 @@ namespace IBM.Taltavel.AccessManager.Tests
 				pool.ReturnContext(next);
 				Assert.Throws<AdminException>(() => pool.ReturnContext(next));
 				Assert.Null(pool.GetCallStack(0));
+
+				// A grabber still waiting when the pool is disposed is refused.
+				pool.GrabContext();
+				Exception refused = null;
+				Thread waiter = new Thread(() => refused = Record.Exception(() => pool.GrabContext()));
+				waiter.IsBackground = true;
+				waiter.Start();
+				Thread.Sleep(300);
+				pool.Dispose();
+				Assert.True(waiter.Join(5000));
+				Assert.IsType<AdminException>(refused);
 			}
 		}
 

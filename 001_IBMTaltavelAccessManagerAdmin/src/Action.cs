@@ -89,17 +89,17 @@ namespace IBM.Taltavel.AccessManager.Admin
         //Unmanaged resource - must free
         [DllImport("pdadminapi", CharSet = CharSet.Ansi,
 				 CallingConvention = CallingConvention.StdCall)]
-        private static extern string ivadmin_action_getid(int action);
+        private static extern int ivadmin_action_getid(int action);
 
         //Unmanaged resource - must free
         [DllImport("pdadminapi", CharSet = CharSet.Ansi,
 				 CallingConvention = CallingConvention.StdCall)]
-        private static extern string ivadmin_action_gettype(int action);
+        private static extern int ivadmin_action_gettype(int action);
 
         //Unmanaged resource - must free
         [DllImport("pdadminapi", CharSet = CharSet.Ansi,
 				 CallingConvention = CallingConvention.StdCall)]
-        private static extern string ivadmin_action_getdescription(int action);
+        private static extern int ivadmin_action_getdescription(int action);
 
         #endregion Imported methods
 
@@ -192,7 +192,7 @@ namespace IBM.Taltavel.AccessManager.Admin
             {
                 // Each listed Action is constructed with the default group. Its constructor
                 // re-lists that group, so an id that exists only outside "primary" throws here.
-                actions[i] = new Action(ctxt, ivadmin_action_getid(actionsList[i]));
+                actions[i] = new Action(ctxt, AdminApiMemMgmt.Copy(ivadmin_action_getid(actionsList[i])));
                 // The handle is freed only after its id has been copied into a managed string.
                 AdminApiMemMgmt.Free(actionsList[i]);
             }
@@ -330,7 +330,7 @@ namespace IBM.Taltavel.AccessManager.Admin
             {                
                 // The group passed in is kept on each Action, so its constructor checks membership
                 // in the same group that was listed.
-                actions[i] = new Action(ctxt, actiongroup, ivadmin_action_getid(actionsList[i]));
+                actions[i] = new Action(ctxt, actiongroup, AdminApiMemMgmt.Copy(ivadmin_action_getid(actionsList[i])));
                 AdminApiMemMgmt.Free(actionsList[i]);
             }
 
@@ -361,9 +361,9 @@ namespace IBM.Taltavel.AccessManager.Admin
             {
                 // The string comparison is exact and case-sensitive. If no id matches, the method
                 // returns null.
-                if(ivadmin_action_getid(actionsList[i]) == actionid)
+                if(AdminApiMemMgmt.Copy(ivadmin_action_getid(actionsList[i])) == actionid)
                 {
-                    actionDescription = ivadmin_action_getdescription(actionsList[i]);
+                    actionDescription = AdminApiMemMgmt.Copy(ivadmin_action_getdescription(actionsList[i]));
                 }
 
                 //Free the memory allocated by the API
@@ -396,9 +396,9 @@ namespace IBM.Taltavel.AccessManager.Admin
 
             for(int i = 0; i < count; i++)
             {
-                if(ivadmin_action_getid(actionsList[i]) == actionid)
+                if(AdminApiMemMgmt.Copy(ivadmin_action_getid(actionsList[i])) == actionid)
                 {
-                    actionType = ivadmin_action_gettype(actionsList[i]);
+                    actionType = AdminApiMemMgmt.Copy(ivadmin_action_gettype(actionsList[i]));
                 }
 
                 //Free the memory allocated by the API
@@ -433,7 +433,7 @@ namespace IBM.Taltavel.AccessManager.Admin
             for(int i = 0; i < count; i++)
             {                
                 // The loop keeps going after a match so that every handle is still freed.
-                if (ivadmin_action_getid(actionsList[i]).Equals(action))
+                if (AdminApiMemMgmt.Copy(ivadmin_action_getid(actionsList[i])).Equals(action))
                 {
                     actionExists = true;
                 }

@@ -135,6 +135,6 @@ namespace IBM.Taltavel.AccessManager.Admin
 
 		// SSO Credentials types.
 		public const int IVADMIN_SSOCRED_SSOWEB = 0;
-		public const int IVADMIN_SSOCRED_SSOGROUP = 0;
+		public const int IVADMIN_SSOCRED_SSOGROUP = 1;
 	}
 }

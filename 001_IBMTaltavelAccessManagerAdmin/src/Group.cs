@@ -94,23 +94,23 @@ namespace IBM.Taltavel.AccessManager.Admin
 		);
 
 
-		// ivadmin_group_getdn returns a pointer to a char*
+		// ivadmin_group_getdn returns a pointer to a char* that the group record owns
 		[DllImport("pdadminapi")]
-		private static extern string ivadmin_group_getdn(
+		private static extern int ivadmin_group_getdn(
 			int regGroup // in
 		);
 
 
-		// ivadmin_group_getcn returns a pointer to a char*
+		// ivadmin_group_getcn returns a pointer to a char* that the group record owns
 		[DllImport("pdadminapi")]
-		private static extern string ivadmin_group_getcn(
+		private static extern int ivadmin_group_getcn(
 			int regGroup // in
 		);
 
 
-		// ivadmin_group_getdescription returns a pointer to a char*
+		// ivadmin_group_getdescription returns a pointer to a char* that the group record owns
 		[DllImport("pdadminapi")]
-		private static extern string ivadmin_group_getdescription(
+		private static extern int ivadmin_group_getdescription(
 			int regGroup // in
 		);
 
@@ -201,7 +201,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 
 
 			// Now we should fetch the DN
-			string dn = ivadmin_group_getdn(reg_group);
+			string dn = AdminApiMemMgmt.Copy(ivadmin_group_getdn(reg_group));
 
 			// release memory
 			AdminApiMemMgmt.Free(reg_group);
@@ -225,7 +225,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			AdminResponse.Process( handle, rsp );
 
 			// Now we should fetch the CN
-			string cn = ivadmin_group_getcn(reg_group);
+			string cn = AdminApiMemMgmt.Copy(ivadmin_group_getcn(reg_group));
 
 			// release memory
 			AdminApiMemMgmt.Free(reg_group);
@@ -249,7 +249,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			AdminResponse.Process( handle, rsp );
 
 			// Now we should fetch the description
-			string desc = ivadmin_group_getdescription(reg_group);
+			string desc = AdminApiMemMgmt.Copy(ivadmin_group_getdescription(reg_group));
 
 			// release memory
 			AdminApiMemMgmt.Free(reg_group);

@@ -64,7 +64,7 @@ namespace IBM.Taltavel.AccessManager.Admin
         /// </summary>
         /// <param name="pop">Handle to the PD Management object representing this POP.</param>
         [DllImport ("pdadminapi", EntryPoint="ivadmin_pop_getdescription")]
-        static extern string ivadmin_pop_getdescription(int pop);
+        static extern int ivadmin_pop_getdescription(int pop);
 
         /// <summary>
         /// ivadmin_pop_setdescription native method
@@ -224,7 +224,7 @@ namespace IBM.Taltavel.AccessManager.Admin
         /// </summary>
         /// <param name="pop">Handle to the PD Management object representing this POP.</param>
         [DllImport ("pdadminapi", EntryPoint="ivadmin_pop_getqop")]
-        static extern string ivadmin_pop_getqop(int pop);
+        static extern int ivadmin_pop_getqop(int pop);
 
         /// <summary>
         /// ivadmin_pop_setqop native method
@@ -291,7 +291,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 
             // The description is read before the handle is freed, because it is taken from that
             // handle.
-            String desc = ivadmin_pop_getdescription(pop);
+            String desc = AdminApiMemMgmt.Copy(ivadmin_pop_getdescription(pop));
             AdminApiMemMgmt.Free(pop);
 
             return desc;
@@ -533,7 +533,7 @@ namespace IBM.Taltavel.AccessManager.Admin
             AdminResponse.Process(retval, rspHandle);
 
             // The protection level string is read before the handle is freed.
-            String qop_level = ivadmin_pop_getqop(pop);
+            String qop_level = AdminApiMemMgmt.Copy(ivadmin_pop_getqop(pop));
             AdminApiMemMgmt.Free(pop);
 
             return qop_level;
@@ -695,21 +695,21 @@ namespace IBM.Taltavel.AccessManager.Admin
         /// </summary>
         /// <param name="rule">Handle to the PD Management object representing this authzrule.</param>
         [DllImport("pdadminapi", EntryPoint = "ivadmin_authzrule_getdescription")]
-        static extern private string ivadmin_authzrule_getdescription(int rule);
+        static extern private int ivadmin_authzrule_getdescription(int rule);
 
         /// <summary>
         /// ivadmin_authzrule_getruletext native method
         /// </summary>
         /// <param name="rule">Handle to the PD Management object representing this authzrule.</param>
         [DllImport("pdadminapi", EntryPoint = "ivadmin_authzrule_getruletext")]
-        static extern private string ivadmin_authzrule_getruletext(int rule);
+        static extern private int ivadmin_authzrule_getruletext(int rule);
 
         /// <summary>
         /// ivadmin_authzrule_getfailreason native method
         /// </summary>
         /// <param name="rule">Handle to the PD Management object representing this authzrule.</param>
         [DllImport("pdadminapi", EntryPoint = "ivadmin_authzrule_getfailreason")]
-        static extern private string ivadmin_authzrule_getfailreason(int rule);
+        static extern private int ivadmin_authzrule_getfailreason(int rule);
 
         /// <summary>
         /// ivadmin_authzrule_setdescription native method
@@ -834,7 +834,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 
             // The description is read before the handle is freed, because it is taken from that
             // handle.
-            String desc = ivadmin_authzrule_getdescription(rule);
+            String desc = AdminApiMemMgmt.Copy(ivadmin_authzrule_getdescription(rule));
             AdminApiMemMgmt.Free(rule);
 
             return desc;
@@ -855,7 +855,7 @@ namespace IBM.Taltavel.AccessManager.Admin
             AdminResponse.Process(retval, rspHandle);
 
             // The rule text is read before the handle is freed.
-            String ruleText = ivadmin_authzrule_getruletext(rule);
+            String ruleText = AdminApiMemMgmt.Copy(ivadmin_authzrule_getruletext(rule));
             AdminApiMemMgmt.Free(rule);
 
             return ruleText;
@@ -876,7 +876,7 @@ namespace IBM.Taltavel.AccessManager.Admin
             AdminResponse.Process(retval, rspHandle);
 
             // The fail reason is read before the handle is freed.
-            String failReason = ivadmin_authzrule_getfailreason(rule);
+            String failReason = AdminApiMemMgmt.Copy(ivadmin_authzrule_getfailreason(rule));
             AdminApiMemMgmt.Free(rule);
 
             return failReason;

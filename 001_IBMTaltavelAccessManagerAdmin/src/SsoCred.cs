@@ -23,11 +23,11 @@ namespace IBM.Taltavel.AccessManager.Admin
 		private static extern int ivadmin_ssocred_get(int ctxt, string target,
 			int ssotype, string userid, out int ssocred, out int rsp);
 		[DllImport("pdadminapi")]
-		private static extern string ivadmin_ssocred_getid(int ssocred);
+		private static extern int ivadmin_ssocred_getid(int ssocred);
 		[DllImport("pdadminapi")]
-		private static extern string ivadmin_ssocred_getssouser(int ssocred);
+		private static extern int ivadmin_ssocred_getssouser(int ssocred);
 		[DllImport("pdadminapi")]
-		private static extern string ivadmin_ssocred_getssopassword(int ssocred);
+		private static extern int ivadmin_ssocred_getssopassword(int ssocred);
 		[DllImport("pdadminapi")]
 		private unsafe static extern int ivadmin_ssocred_list(int ctxt, string userid,
 			out int count, out int *ssocreds, out int rsp);
@@ -138,7 +138,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			{
 				// The target name is read from the native handle before that handle is freed on
 				// the next line.
-				reply[i] = new SsoCred(ctxt, ivadmin_ssocred_getid(creds[i]), userid);
+				reply[i] = new SsoCred(ctxt, AdminApiMemMgmt.Copy(ivadmin_ssocred_getid(creds[i])), userid);
 				AdminApiMemMgmt.Free(creds[i]);
 			}
 			// The outer array is freed after its entries have been freed.
@@ -202,9 +202,9 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int rc = ivadmin_ssocred_get(ctxt.GetContext(), target, 0, userid,
 				out ssoCredId, out rsp);
 			AdminResponse.Process(rc, rsp);
-			// The string is marshalled by the interop layer before the handle is freed on the next
+			// The string is copied into a managed one before the handle is freed on the next
 			// line.
-			string ssouser = ivadmin_ssocred_getssouser(ssoCredId);
+			string ssouser = AdminApiMemMgmt.Copy(ivadmin_ssocred_getssouser(ssoCredId));
 			AdminApiMemMgmt.Free(ssoCredId);
 			return(ssouser);
 		}
@@ -222,7 +222,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 				out ssoCredId, out rsp);
 			AdminResponse.Process(rc, rsp);
 			// The password is read from the handle before the handle is freed on the next line.
-			string ssopassword = ivadmin_ssocred_getssopassword(ssoCredId);
+			string ssopassword = AdminApiMemMgmt.Copy(ivadmin_ssocred_getssopassword(ssoCredId));
 			AdminApiMemMgmt.Free(ssoCredId);
 			return(ssopassword);
 		}

@@ -104,22 +104,22 @@ namespace IBM.Taltavel.AccessManager.Admin
 		//Unmanaged resource - must free
 		[DllImport("pdadminapi", CharSet = CharSet.Ansi,
 				 CallingConvention = CallingConvention.StdCall)]
-		private static extern string ivadmin_user_getdn(int regUser);
+		private static extern int ivadmin_user_getdn(int regUser);
 		
 		//Unmanaged resource - must free
 		[DllImport("pdadminapi", CharSet = CharSet.Ansi,
 				 CallingConvention = CallingConvention.StdCall)]
-		private static extern string ivadmin_user_getsn(int regUser);
+		private static extern int ivadmin_user_getsn(int regUser);
 
 		//Unmanaged resource - must free
 		[DllImport("pdadminapi", CharSet = CharSet.Ansi,
 				 CallingConvention = CallingConvention.StdCall)]
-		private static extern string ivadmin_user_getcn(int regUser);
+		private static extern int ivadmin_user_getcn(int regUser);
 		
 		//Unmanaged resource - must free
 		[DllImport("pdadminapi", CharSet = CharSet.Ansi,
 				 CallingConvention = CallingConvention.StdCall)]
-		private static extern string ivadmin_user_getdescription(int regUser);
+		private static extern int ivadmin_user_getdescription(int regUser);
 		
 		/// <summary>
 		/// The native call allocates both the pointer array and each string in it. The caller frees
@@ -323,9 +323,9 @@ namespace IBM.Taltavel.AccessManager.Admin
 
 			AdminResponse.Process(rc, rsp);
 
-			// The string is marshalled into a managed copy before the record is freed. After Free,
+			// The string is copied into a managed one before the record is freed. After Free,
 			// only the managed copy remains usable.
-			string dn = ivadmin_user_getdn(regUser);
+			string dn = AdminApiMemMgmt.Copy(ivadmin_user_getdn(regUser));
 
             AdminApiMemMgmt.Free(regUser);
 
@@ -344,7 +344,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 										
 			AdminResponse.Process (rc, rsp);
 			
-			string sn = ivadmin_user_getsn(regUser);
+			string sn = AdminApiMemMgmt.Copy(ivadmin_user_getsn(regUser));
 
             AdminApiMemMgmt.Free(regUser);
 
@@ -363,7 +363,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 										
 			AdminResponse.Process (rc, rsp);
 			
-			string cn = ivadmin_user_getcn(regUser);
+			string cn = AdminApiMemMgmt.Copy(ivadmin_user_getcn(regUser));
 
             AdminApiMemMgmt.Free(regUser);
 
@@ -382,7 +382,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 										
 			AdminResponse.Process (rc, rsp);
 			
-			string description = ivadmin_user_getdescription(regUser);
+			string description = AdminApiMemMgmt.Copy(ivadmin_user_getdescription(regUser));
 
             AdminApiMemMgmt.Free(regUser);
 

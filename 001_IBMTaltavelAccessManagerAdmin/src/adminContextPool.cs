@@ -36,11 +36,16 @@ namespace IBM.Taltavel.AccessManager.Admin
     private const int SLEEP_BASE = 25;
 
     /// <summary>
+    /// The longest sleep interval in ms.
+    /// </summary>
+    private const int SLEEP_MAX = 1000;
+
+    /// <summary>
     /// A count of the number of free contexts.  This isn't at all
     /// thread safe.  That's OK because it is only used for statistics.
     /// So, the numbers may sometimes not jive in a dumping thread.
     /// </summary>
-    private static volatile int statsFreeContexts;
+    private volatile int statsFreeContexts;
 
     /// <summary>
     /// A count of the number of threads blocked in GrabContext().  This
@@ -48,7 +53,7 @@ namespace IBM.Taltavel.AccessManager.Admin
     /// statistics.  So, the numbers may sometimes not jive in a dumping
     /// thread.
     /// </summary>
-    private static volatile int statsBlockedGrabbers;
+    private volatile int statsBlockedGrabbers;
     
     /// <summary>
     /// Creates an pool of contexts having the specified size.
@@ -116,6 +121,12 @@ namespace IBM.Taltavel.AccessManager.Admin
       {
         lock (this)
         {
+          // The pool may have been disposed while this thread slept.
+          if (!initialized)
+          {
+            throw new AdminException("Administration context pool not initialized.");
+          }
+
           // Counted as blocked for the duration of each pass and undone on success or after the
           // sleep, so it only reads non-zero while a grabber is waiting.
           statsBlockedGrabbers++;
@@ -146,9 +157,8 @@ namespace IBM.Taltavel.AccessManager.Admin
         {
           // Sleeping happens outside the lock so other threads can return contexts meanwhile.
           Thread.Sleep(backoffInterval);
-          // Waits go 25, 50, 100, 200 ms and so on, doubling with no cap, so a long wait sleeps
-          // longer each time.
-          backoffInterval *= 2; // exponential backoff
+          // Waits go 25, 50, 100, 200 ms and so on, doubling up to SLEEP_MAX.
+          backoffInterval = Math.Min(backoffInterval * 2, SLEEP_MAX); // exponential backoff
           
           // since we never got the context decrement the
           // count so we don't underflow.
@@ -213,7 +223,6 @@ namespace IBM.Taltavel.AccessManager.Admin
         
         canIssue = true;
         initialized = true;
-        // Reset here because the counters are static and shared by every pool in the process.
         statsFreeContexts = poolSize;
 	statsBlockedGrabbers = 0;
       }
@@ -259,8 +268,8 @@ namespace IBM.Taltavel.AccessManager.Admin
       // do not start the thrad if set to 0.
       if (intervalMS > 0)
       {
-	// The printer loops forever on a foreground thread, so once started it keeps the process
-	// alive; an interval of 0 or less starts nothing.
+	// The printer runs on a foreground thread until the pool is disposed; an interval of 0 or
+	// less starts nothing.
 	AdminContextPool.StatsThread statsThread =
 	  new AdminContextPool.StatsThread(this, intervalMS);
 
@@ -397,7 +406,7 @@ namespace IBM.Taltavel.AccessManager.Admin
       public void StatsPrinter()
       {
 	// Statistics may be taken mid-change since they are read without the pool lock.
-	while(true)
+	while(!acpe.disposed)
 	  {
 	    // sleep for the allotted time
 	    Thread.Sleep(interval);
@@ -407,10 +416,12 @@ namespace IBM.Taltavel.AccessManager.Admin
 	    AMTrace.Trace("amnet.admin", TraceLevel.Info, "AdminContextPool.Stats free contexts: " + acpe.FreeContexts);
 	    AMTrace.Trace("amnet.admin", TraceLevel.Info, "AdminContextPool.Stats blocked grabbers: " + acpe.BlockedGrabbers);
 
-	    // Only dump the context stack traces if one is in use.
-	    for (int i = 0; i < acpe.PoolSize; i++)
-	      if (acpe.EltInUse(i))
-		AMTrace.Trace("amnet.admin", TraceLevel.Info, "AdminContextPool.Stats context " + i + " usage:\n" + acpe.GetCallStack(i));
+	    // Only dump the context stack traces if one is in use; the lock keeps a Dispose from
+	    // clearing the contexts meanwhile.
+	    lock (acpe)
+	      for (int i = 0; i < acpe.PoolSize; i++)
+	        if (acpe.EltInUse(i))
+		  AMTrace.Trace("amnet.admin", TraceLevel.Info, "AdminContextPool.Stats context " + i + " usage:\n" + acpe.GetCallStack(i));
 	  }
       }
     }

@@ -78,20 +78,26 @@ namespace IBM.Taltavel.AccessManager.Admin {
     {
       if (!disposed)
       {
+        disposed = true;
         // A zero context means none was created or it was already released, so no delete call is
         // made.
         if(this.context != 0) {
           int rsp = 0;
 
           int status = ivadmin_context_delete(this.context, out rsp);
-          // A failed delete throws here before the handle is freed or cleared, which also applies
-          // from the finalizer.
-          AdminResponse.Process(status, rsp);
-          AdminApiMemMgmt.Free(this.context);
-          this.context = 0;
+          // The handle is freed and cleared even when the delete fails; the failure is thrown from
+          // Dispose, never from the finalizer.
+          try {
+            AdminResponse.Process(status, rsp);
+          }
+          catch (AdminException) when (!disposing) {
+          }
+          finally {
+            AdminApiMemMgmt.Free(this.context);
+            this.context = 0;
+          }
         }
       }
-      disposed = true;
     }
     ~AdminContext()
     {

@@ -37,10 +37,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 				   out int rsp );
 
     [DllImport("pdadminapi")]
-    static private extern String ivadmin_domain_getdescription( int domain );
+    static private extern int ivadmin_domain_getdescription( int domain );
 
     [DllImport("pdadminapi")]
-    static private extern String ivadmin_domain_getid( int domain );
+    static private extern int ivadmin_domain_getid( int domain );
 
     [DllImport ("pdadminapi")]
     static private extern unsafe int ivadmin_domain_list(
@@ -90,7 +90,7 @@ namespace IBM.Taltavel.AccessManager.Admin
     {
       // Read from the handle obtained at construction, so later changes on the server are not seen
       // through this object.
-      get { return( Domain.ivadmin_domain_getdescription(this.handle) ); }
+      get { return( AdminApiMemMgmt.Copy(Domain.ivadmin_domain_getdescription(this.handle)) ); }
     }
       
     /// <summary>
@@ -98,7 +98,7 @@ namespace IBM.Taltavel.AccessManager.Admin
     /// </summary>
     public string Name
     {
-      get { return( Domain.ivadmin_domain_getid(this.handle) ); }
+      get { return( AdminApiMemMgmt.Copy(Domain.ivadmin_domain_getid(this.handle)) ); }
     }
 
     /// <summary>
@@ -200,12 +200,13 @@ namespace IBM.Taltavel.AccessManager.Admin
       int handle;
       bool result = false;
 
-      // The response from this call is never processed or freed, and existence is judged only by a
-      // non-zero handle.
+      // The response from this call is freed unread, and existence is judged only by a non-zero
+      // handle.
       int status = ivadmin_domain_get(ctx.GetContext(), 
 				      domainId, 
 				      out handle,
 				      out rsp);
+      AdminApiMemMgmt.Free(rsp);
 
       if(handle != 0) {
 	AdminApiMemMgmt.Free(handle);

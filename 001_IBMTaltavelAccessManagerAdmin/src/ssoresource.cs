@@ -42,7 +42,7 @@ namespace IBM.Taltavel.AccessManager.Admin
                                                          out int rsp);
 
         [DllImport("pdadminapi")]
-        static private extern String ivadmin_ssoweb_getdescription(int ssoweb);
+        static private extern int ivadmin_ssoweb_getdescription(int ssoweb);
 
         /// <summary>
         /// Returns a native array of count C string pointers; each string and then the array itself
@@ -158,7 +158,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 
             // The handle is only freed after the description is read, because the string comes
             // from the handle's memory.
-            string str = SsoResource.ivadmin_ssoweb_getdescription(handle);
+            string str = AdminApiMemMgmt.Copy(SsoResource.ivadmin_ssoweb_getdescription(handle));
             AdminApiMemMgmt.Free(handle);
 
             return str;

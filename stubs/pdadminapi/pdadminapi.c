@@ -9,8 +9,8 @@
  *
  * The C# callers keep every handle and pointer in a 32-bit int, so everything handed back
  * through an int (or inside a returned array) lives in an arena mapped below 2 GiB, with a
- * small allocator behind ivadmin_free. Strings returned where C# declares `string` are
- * malloc'd, since the runtime frees them.
+ * small allocator behind ivadmin_free. A string that a getter returns belongs to the record
+ * it was read from and goes with that record's ivadmin_free.
  */
 #define _GNU_SOURCE
 #include <pthread.h>
@@ -113,8 +113,6 @@ static char *astrdup(const char *s)
 	strcpy(d, s);
 	return d;
 }
-
-static char *mstrdup(const char *s) { return s ? strdup(s) : NULL; }
 
 /* ---------------------------------------------------------------- responses */
 
@@ -475,10 +473,10 @@ int ivadmin_user_get(int ctx, const char *id, int *user, int *rsp)
 	return *user ? OK(rsp) : FAIL(rsp, E_MISSING, "User %s does not exist", id);
 }
 
-char *ivadmin_user_getdn(int u) { return mstrdup(col(u, 1)); }
-char *ivadmin_user_getcn(int u) { return mstrdup(col(u, 2)); }
-char *ivadmin_user_getsn(int u) { return mstrdup(col(u, 3)); }
-char *ivadmin_user_getdescription(int u) { return mstrdup(col(u, 4)); }
+int ivadmin_user_getdn(int u) { return h(col(u, 1)); }
+int ivadmin_user_getcn(int u) { return h(col(u, 2)); }
+int ivadmin_user_getsn(int u) { return h(col(u, 3)); }
+int ivadmin_user_getdescription(int u) { return h(col(u, 4)); }
 int ivadmin_user_getaccountvalid(int u) { return coli(u, 5); }
 int ivadmin_user_getpasswordvalid(int u) { return coli(u, 6); }
 int ivadmin_user_getssouser(int u) { return coli(u, 7); }
@@ -546,9 +544,9 @@ int ivadmin_group_get(int ctx, const char *id, int *group, int *rsp)
 	return *group ? OK(rsp) : FAIL(rsp, E_MISSING, "Group %s does not exist", id);
 }
 
-char *ivadmin_group_getdn(int g) { return mstrdup(col(g, 1)); }
-char *ivadmin_group_getcn(int g) { return mstrdup(col(g, 2)); }
-char *ivadmin_group_getdescription(int g) { return mstrdup(col(g, 3)); }
+int ivadmin_group_getdn(int g) { return h(col(g, 1)); }
+int ivadmin_group_getcn(int g) { return h(col(g, 2)); }
+int ivadmin_group_getdescription(int g) { return h(col(g, 3)); }
 
 static int group_members(int ctx, const char *id, int count, const char **users, int add, int *rsp)
 {
@@ -955,9 +953,9 @@ int ivadmin_action_list_in_group(int ctx, const char *grp, int *count, int **act
 int ivadmin_action_list(int ctx, int *count, int **actions, int *rsp)
 { return ivadmin_action_list_in_group(ctx, "primary", count, actions, rsp); }
 
-char *ivadmin_action_getid(int a) { return mstrdup(col(a, 0)); }
-char *ivadmin_action_getdescription(int a) { return mstrdup(col(a, 1)); }
-char *ivadmin_action_gettype(int a) { return mstrdup(col(a, 2)); }
+int ivadmin_action_getid(int a) { return h(col(a, 0)); }
+int ivadmin_action_getdescription(int a) { return h(col(a, 1)); }
+int ivadmin_action_gettype(int a) { return h(col(a, 2)); }
 
 int ivadmin_action_group_create(int ctx, const char *grp, int *rsp)
 {
@@ -1041,10 +1039,10 @@ int ivadmin_pop_get(int ctx, const char *id, int *pop, int *rsp)
 	return *pop ? OK(rsp) : FAIL(rsp, E_MISSING, "POP %s does not exist", id);
 }
 
-char *ivadmin_pop_getdescription(int pop) { return mstrdup(col(pop, 1)); }
+int ivadmin_pop_getdescription(int pop) { return h(col(pop, 1)); }
 int ivadmin_pop_getwarnmode(int pop) { return coli(pop, 7); }
 int ivadmin_pop_getauditlevel(int pop) { return coli(pop, 8); }
-char *ivadmin_pop_getqop(int pop) { return mstrdup(col(pop, 9)); }
+int ivadmin_pop_getqop(int pop) { return h(col(pop, 9)); }
 
 int ivadmin_pop_gettod(int pop, int *days, int *start, int *end, int *reference)
 {
@@ -1170,9 +1168,9 @@ int ivadmin_authzrule_get(int ctx, const char *id, int *rule, int *rsp)
 	return *rule ? OK(rsp) : FAIL(rsp, E_MISSING, "Rule %s does not exist", id);
 }
 
-char *ivadmin_authzrule_getdescription(int rule) { return mstrdup(col(rule, 1)); }
-char *ivadmin_authzrule_getruletext(int rule) { return mstrdup(col(rule, 2)); }
-char *ivadmin_authzrule_getfailreason(int rule) { return mstrdup(col(rule, 3)); }
+int ivadmin_authzrule_getdescription(int rule) { return h(col(rule, 1)); }
+int ivadmin_authzrule_getruletext(int rule) { return h(col(rule, 2)); }
+int ivadmin_authzrule_getfailreason(int rule) { return h(col(rule, 3)); }
 
 static int rule_set(int ctx, const char *id, const char *sql, const char *value, int *rsp)
 {
@@ -1224,7 +1222,7 @@ int ivadmin_ssoweb_get(int ctx, const char *id, int *web, int *rsp)
 	return *web ? OK(rsp) : FAIL(rsp, E_MISSING, "SSO resource %s does not exist", id);
 }
 
-char *ivadmin_ssoweb_getdescription(int web) { return mstrdup(col(web, 1)); }
+int ivadmin_ssoweb_getdescription(int web) { return h(col(web, 1)); }
 
 int ivadmin_ssocred_create(int ctx, const char *target, int type, const char *user, const char *ssouser,
 	const char *ssopwd, int *rsp)
@@ -1262,9 +1260,9 @@ int ivadmin_ssocred_get(int ctx, const char *target, int type, const char *user,
 	return *cred ? OK(rsp) : FAIL(rsp, E_MISSING, "SSO credential %s for %s does not exist", target, user);
 }
 
-char *ivadmin_ssocred_getid(int cred) { return mstrdup(col(cred, 0)); }
-char *ivadmin_ssocred_getssouser(int cred) { return mstrdup(col(cred, 1)); }
-char *ivadmin_ssocred_getssopassword(int cred) { return mstrdup(col(cred, 2)); }
+int ivadmin_ssocred_getid(int cred) { return h(col(cred, 0)); }
+int ivadmin_ssocred_getssouser(int cred) { return h(col(cred, 1)); }
+int ivadmin_ssocred_getssopassword(int cred) { return h(col(cred, 2)); }
 
 int ivadmin_ssocred_list(int ctx, const char *user, int *count, int **creds, int *rsp)
 {
@@ -1311,8 +1309,8 @@ int ivadmin_domain_get(int ctx, const char *id, int *domain, int *rsp)
 	return *domain ? OK(rsp) : FAIL(rsp, E_MISSING, "Domain %s does not exist", id);
 }
 
-char *ivadmin_domain_getid(int domain) { return mstrdup(col(domain, 0)); }
-char *ivadmin_domain_getdescription(int domain) { return mstrdup(col(domain, 1)); }
+int ivadmin_domain_getid(int domain) { return h(col(domain, 0)); }
+int ivadmin_domain_getdescription(int domain) { return h(col(domain, 1)); }
 
 int ivadmin_domain_setdescription(int ctx, const char *id, const char *desc, int *rsp)
 {
