@@ -53,6 +53,7 @@ namespace IBM.Taltavel.AccessManager.Net
       WindowsIdentity windowsID = System.Security.Principal.WindowsIdentity.GetCurrent();
 
       String identString = windowsID.Name;
+      windowsID.Dispose();
 
       // Extract the domain and the user login.
       // NOTE: Need to be sure that we are in NT domain mode !!!!
