@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using IBM.Taltavel.AccessManager.Admin;
@@ -114,23 +115,38 @@ namespace IBM.Taltavel.AccessManager.Tests
 				Assert.Contains("principal: System.Security.Principal.GenericPrincipal", r.Body);
 				Assert.Contains("IsInRole(Manager): True", r.Body);
 				Assert.Contains("IsInRole(Admin): False", host.Get("/Default.aspx?role=Admin", "iv-user", "carol", "iv-groups", "\"Ops/Admin\"").Body);
-				Assert.Equal(401, host.Get("/Default.aspx").Status);
+				r = host.Get("/Default.aspx");
+				Assert.Equal(401, r.Status);
+				Assert.DoesNotContain("user:", r.Body);
 			}
-			using (WebHost host = new WebHost(Lite, "roleProvider=IBM.Taltavel.AccessManager.Net.GroupRoleProvider;roleContext=Ops"))
+			using (WebHost host = new WebHost(Lite, "roleProvider=IBM.Taltavel.AccessManager.Net.GroupRoleProvider;roleContext=Ops;"
+				+ "sessionCacheEnabled=true;sessionIdHeader=HTTP_IV_SESSION;viaRecipients=webseal1"))
 			{
-				Response r = host.Get("/Default.aspx?role=Admin", "iv-user", "carol", "iv-groups", "\"AMNET-Sales-Manager\",\"Ops/Admin\"");
+				Response r = host.Get("/Default.aspx?role=Admin", "iv-user", "carol", "iv-groups", "\"AMNET-Sales-Manager\",\"Ops/Admin\"", "Via", "1.1 webseal1", "iv-session", "s1");
 				Assert.Contains("IsInRole(Admin): True", r.Body);
+				// A cached session is taken only through the trusted proxy.
+				Assert.Contains("user: carol", host.Get("/Default.aspx", "Via", "1.1 webseal1", "iv-session", "s1").Body);
+				Assert.Equal(401, host.Get("/Default.aspx", "iv-session", "s1").Status);
 			}
 		}
 
 		[Fact]
 		public void LiteInWindowsAuthenticationMode()
 		{
-			using (WebHost host = new WebHost(Lite, "", "Windows"))
+			using (WebHost host = new WebHost(Lite, "threadLevelImpersonation=true", "Windows"))
 			{
 				Response r = host.Get("/Default.aspx", "iv-user", "root");
 				Assert.Contains("user: root", r.Body);
 				Assert.Contains("principal: System.Security.Principal.WindowsPrincipal", r.Body);
+				Assert.Contains("user: nobody", host.Get("/Default.aspx", "iv-user", "nobody").Body);
+
+				// Once the request has ended, the host's threads run as themselves again.
+				Process pgrep = Process.Start(new ProcessStartInfo("pgrep", "-f socket=tcp:127.0.0.1:" + (host.Port + 1000)) { UseShellExecute = false, RedirectStandardOutput = true });
+				string server = pgrep.StandardOutput.ReadToEnd().Trim();
+				foreach (string task in Directory.GetDirectories("/proc/" + server + "/task"))
+				{
+					Assert.Contains("Uid:\t0\t0\t", File.ReadAllText(task + "/status"));
+				}
 			}
 		}
 
@@ -169,8 +185,23 @@ namespace IBM.Taltavel.AccessManager.Tests
 		{
 			using (WebHost host = new WebHost(Module, "checkSSL=true"))
 			{
-				Assert.Equal(401, host.Get("/Default.aspx", "iv-user", "carol").Status);
+				Response r = host.Get("/Default.aspx", "iv-user", "carol");
+				Assert.Equal(401, r.Status);
+				Assert.DoesNotContain("user:", r.Body);
 				Assert.Contains("Must use HTTP over SSL.", host.Trace);
+			}
+		}
+
+		[Fact]
+		public void AuthenticatorWithoutAnAdminPool()
+		{
+			using (WebHost host = new WebHost(Module, "adminContextPoolSize=0"))
+			{
+				Assert.Contains("user: carol", host.Get("/Default.aspx", "iv-user", "carol").Body);
+				// The proxy's policy can't be read, so the proxy is refused.
+				Assert.Contains("refused: GetWebRequest(): error calculating injection settings", host.Get("/Proxy.aspx", "iv-user", "dan").Body);
+				Assert.Contains("principal: IBM.Taltavel.AccessManager.Net.AccessManagerPrincipal carol", host.Get("/Token.aspx?user=carol&password=carol-pass1", "iv-user", "dan").Body);
+				Assert.Contains("Role context set (not validated).", host.Trace);
 			}
 		}
 	}

@@ -364,6 +364,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 					else
 					{
 						AMTrace.Trace(componentName, System.Diagnostics.TraceLevel.Error, "Unknown format for authentication data (" + format + ").");
+						throw new AccessManagerException("Unknown format for authentication data (" + format + ").");
 					}
 
 					if(!WebConfig.AllowUnauthenticated && String.Compare("Unauthenticated", creds.UserId, true, CultureInfo.InvariantCulture) == 0)
@@ -409,6 +410,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
                 else
                 {
                     context.Response.StatusCode = 401;
+                    ((HttpApplication)sender).CompleteRequest();
                 }
             }
 			catch(Exception exc)
@@ -421,6 +423,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
                 else
                 {
                     context.Response.StatusCode = 401;
+                    ((HttpApplication)sender).CompleteRequest();
                 }
 			}
 			
@@ -467,6 +470,10 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 			if(req.ClientCertificate == null || !req.ClientCertificate.IsPresent)
 			{
 				AMTrace.Trace(componentName, System.Diagnostics.TraceLevel.Error, "No client certificate present.");
+			}
+			else if(!req.ClientCertificate.IsValid)
+			{
+				AMTrace.Trace(componentName, System.Diagnostics.TraceLevel.Error, "Client certificate is not valid.");
 			}
 			else
 			{
@@ -727,11 +734,13 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 					string expectedTamHeadersString = WebConfig.ExpectedTamHeaders;
 					if(!String.IsNullOrEmpty(expectedTamHeadersString))
 					{
-						AccessManagerAuthenticator.expectedTamHeaders = expectedTamHeadersString.Split(new char[]{','});
-						for(int i = 0; i < AccessManagerAuthenticator.expectedTamHeaders.Length; i++)
+						// The list is trimmed before it is shared with other requests.
+						string[] headers = expectedTamHeadersString.Split(new char[]{','});
+						for(int i = 0; i < headers.Length; i++)
 						{
-							AccessManagerAuthenticator.expectedTamHeaders[i] = AccessManagerAuthenticator.expectedTamHeaders[i].Trim();
+							headers[i] = headers[i].Trim();
 						}
+						AccessManagerAuthenticator.expectedTamHeaders = headers;
 					}
 				}
 				

@@ -12,6 +12,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
     {
         private const string AZN_ROLE_PROVIDER  = "IBM.Taltavel.AccessManager.Net.AuthorizationRoleProvider";
         private const string GROUP_ROLE_PROVIDER = "IBM.Taltavel.AccessManager.Net.GroupRoleProvider";
+        private const string IMPERSONATION_CONTEXT = "amnet.impersonation";
         
         public AccessManagerAuthenticatorLite()
         {
@@ -26,6 +27,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 
             AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "AccessManagerAuthenticatorLite.Init(): entry.");
             app.AuthenticateRequest += new EventHandler(AuthenticateRequest);
+            app.EndRequest += new EventHandler(EndRequest);
             AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Info, "AccessManagerAuthenticatorLite registered to handle authentication requests.");
             AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "AccessManagerAuthenticatorLite.Init(): exit.");
 
@@ -69,8 +71,49 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
             // Check that the request is trusted before accepting the authentication header data.
             try
             {
-                // Check session cache, if it is there, then we don't have to check trust or authn!
                 IPrincipal prin = null;
+
+                // Check trust on every request, also when the session is in the cache.
+                // Check for SSL connection if we are configured to.
+                if (WebConfig.CheckSSL)
+                {
+                    // Check on HTTP/HTTPS.
+                    if (!CheckForSSL(request))
+                    {
+                        throw new AccessManagerException("Must use HTTP over SSL.");
+                    }
+                    // Check for a client certificate if we are configured to.
+                    if (WebConfig.CheckClientCert &&
+                        !CheckForCert(request))
+                    {
+                        throw new AccessManagerException("No client certificate present.");
+                    }
+                    AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Trust using SSL is established.");
+                }
+                // Check for expected Authentication headers if configured.
+                if (ExpectedTamHeaders != null)
+                {
+                    if (!CheckForExpectedTamHeaders(request))
+                    {
+                        throw new AccessManagerException("Not all expected TAM headers are present.");
+                    }
+                    AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Trust using Access Manager headers is established.");
+                }
+                // Check the Via header if configured.
+                if (WebConfig.ViaRecipients != null)
+                {
+                    string failure = null;
+                    if (!CheckForVIAHeaders(request, out failure))
+                    {
+                        throw new AccessManagerException(failure);
+                    }
+                    AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Trust using Via header is established.");
+                }
+                AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Connection is trusted.");
+                // Trust is established; the event counts as an authn failure until authentication succeeds.
+                evt.EventName = "aspnet.authn.failure";
+
+                // Check session cache, if it is there, then we don't have to authenticate.
                 if (WebConfig.SessionCacheCreated)
                 {
                     AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Checking session cache.");
@@ -105,52 +148,6 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
                     {
                         AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Error, "Header name for session identifier does not exist.");
                     }
-                }
-                // If the session is not in the cache, then check for trust.
-                if (prin == null)
-                {
-                    // Check for SSL connection if we are configured to.
-                    if (WebConfig.CheckSSL)
-                    {
-                        // Check on HTTP/HTTPS.
-                        if (!CheckForSSL(request))
-                        {
-                            throw new AccessManagerException("Must use HTTP over SSL.");
-                        }
-                        // Check for a client certificate if we are configured to.
-                        if (WebConfig.CheckClientCert &&
-                            !CheckForCert(request))
-                        {
-                            throw new AccessManagerException("No client certificate present.");
-                        }
-                        AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Trust using SSL is established.");
-                    }
-                    // Check for expected Authentication headers if configured.
-                    if (ExpectedTamHeaders != null)
-                    {
-                        if (!CheckForExpectedTamHeaders(request))
-                        {
-                            throw new AccessManagerException("Not all expected TAM headers are present.");
-                        }
-                        AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Trust using Access Manager headers is established.");
-                    }
-                    // Check the Via header if configured.
-                    if (WebConfig.ViaRecipients != null)
-                    {
-                        string failure = null;
-                        if (!CheckForVIAHeaders(request, out failure))
-                        {
-                            throw new AccessManagerException(failure);
-                        }
-                        AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Trust using Via header is established.");
-                    }
-                    AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Connection is trusted.");
-                    // Trust is established; the event counts as an authn failure until authentication succeeds.
-                    evt.EventName = "aspnet.authn.failure";
-                }
-                else
-                {
-                    AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Session in cache - connection trust skipped.");
                 }
 
                 // If we didn't find the ids in the session cache then authentication occurs.
@@ -189,7 +186,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
                         if (WebConfig.ThreadLevelImpersonation)
                         {
                             AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Attempt to impersonate user: " + username);
-                            wi.Impersonate();
+                            context.Items[IMPERSONATION_CONTEXT] = wi.Impersonate();
                             AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Impersonating user: " + username);
                         }
                     }
@@ -220,11 +217,11 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 
                             if (WebConfig.RoleProvider.Equals(GROUP_ROLE_PROVIDER))
                             {
-                                azn_role_regex = WebConfig.RoleContext + "/(?<Role>.*)\"";
+                                azn_role_regex = "^\"" + WebConfig.RoleContext + "/(?<Role>.*)\"";
                             }
                             else if (WebConfig.RoleProvider.Equals(AZN_ROLE_PROVIDER))
                             {
-                                azn_role_regex = "AMNET-" + WebConfig.RoleContext + "-(?<Role>.*)\"";
+                                azn_role_regex = "^\"AMNET-" + WebConfig.RoleContext + "-(?<Role>.*)\"";
                             }
                             else
                             {
@@ -295,6 +292,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
                 else
                 {
                     context.Response.StatusCode = 401;
+                    ((HttpApplication)sender).CompleteRequest();
                 }
             }
             catch (Exception exc)
@@ -307,6 +305,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
                 else
                 {
                     context.Response.StatusCode = 401;
+                    ((HttpApplication)sender).CompleteRequest();
                 }
             }
 
@@ -315,6 +314,16 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
             Stats.AddEvent(evt);
 
             AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "AccessManagerAuthenticatorLite.AuthenticateRequest(): exit.");
+        }
+
+        private void EndRequest(Object sender, EventArgs e)
+        {
+            // Undo the thread-level impersonation, so that the thread serves its next request as itself.
+            WindowsImpersonationContext impersonation = (WindowsImpersonationContext)((HttpApplication)sender).Context.Items[IMPERSONATION_CONTEXT];
+            if (impersonation != null)
+            {
+                impersonation.Undo();
+            }
         }
     }
 }

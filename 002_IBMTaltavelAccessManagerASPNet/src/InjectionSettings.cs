@@ -179,6 +179,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 				}
 				catch(AdminException ae)
 				{
+					retval = false;
 					AMTrace.Trace("amnet.asp.net", TraceLevel.Error, 
 					 			  "Exception caught retrieving injection settings - " +
 								  ae.Message);

@@ -218,30 +218,34 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
                         AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Checking session cache for stale entries.");
                         try
                         {
-                            IDictionaryEnumerator sessionList = sc.GetEnumerator();
-                            while (sessionList.MoveNext())
+                            // Writers take the same lock, so the table does not change under the enumerator.
+                            lock (sc.sessions.SyncRoot)
                             {
-                                String sessionId = (String)sessionList.Key;
-                                SessionCache.SessionCacheEntry value = (SessionCache.SessionCacheEntry)sessionList.Value;
-                                if (idleTimeout > 0 && value.SecondsSinceLastAccess > idleTimeout)
+                                IDictionaryEnumerator sessionList = sc.GetEnumerator();
+                                while (sessionList.MoveNext())
                                 {
-                                    // Remove entry in case it just has not been touched in a while. Access in the middle of
-                                    // a page honors the session.
-                                    AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Session " + sessionId + " has been idle for too long.");
-                                    sc.RemoveEntry(sessionId);
-                                    sessionList = sc.GetEnumerator();
-                                }
-                                else if (maxSessionLifetime > 0 && value.SecondsSinceCreation > maxSessionLifetime)
-                                {
-                                    // Remove entry for long-standing presence in the cache. Access in the middle of
-                                    // a page honors the session.
-                                    AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Session " + sessionId + " has expired.");
-                                    sc.RemoveEntry(sessionId);
-                                    sessionList = sc.GetEnumerator();
-                                }
-                                else
-                                {
-                                    AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Session " + sessionId + " remains in the session cache.");
+                                    String sessionId = (String)sessionList.Key;
+                                    SessionCache.SessionCacheEntry value = (SessionCache.SessionCacheEntry)sessionList.Value;
+                                    if (idleTimeout > 0 && value.SecondsSinceLastAccess > idleTimeout)
+                                    {
+                                        // Remove entry in case it just has not been touched in a while. Access in the middle of
+                                        // a page honors the session.
+                                        AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Session " + sessionId + " has been idle for too long.");
+                                        sc.RemoveEntry(sessionId);
+                                        sessionList = sc.GetEnumerator();
+                                    }
+                                    else if (maxSessionLifetime > 0 && value.SecondsSinceCreation > maxSessionLifetime)
+                                    {
+                                        // Remove entry for long-standing presence in the cache. Access in the middle of
+                                        // a page honors the session.
+                                        AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Session " + sessionId + " has expired.");
+                                        sc.RemoveEntry(sessionId);
+                                        sessionList = sc.GetEnumerator();
+                                    }
+                                    else
+                                    {
+                                        AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Session " + sessionId + " remains in the session cache.");
+                                    }
                                 }
                             }
                         }

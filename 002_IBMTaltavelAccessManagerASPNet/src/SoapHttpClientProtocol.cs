@@ -109,8 +109,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 				    injectionSettings.CurrentSettings("Cached", TraceLevel.Verbose);
 				}
 
-				// Settings that stay null skip both the authorization check and the injection, so
-				// the request still goes out unchanged.
+				// Settings that stay null mean the policy could not be read, so the request is refused.
 				if (injectionSettings != null)
 				{
 
@@ -209,6 +208,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 
 				  AMTrace.Trace("amnet.asp.net", TraceLevel.Verbose, 
 								"GetWebRequest(): Error calculating injection settings - InjectionSettings was null.");
+				  throw new AccessManagerException("GetWebRequest(): error calculating injection settings for this web service proxy.");
 
 				}
 		    }

@@ -166,6 +166,8 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 				try
 					{
 					acp = AdminContextPool;
+					if (acp == null)
+						throw new AccessManagerException("Administration context pool is not configured.");
 					ace = acp.GrabContext();
 
 					IBM.Taltavel.AccessManager.Net.RoleProvider.SetActive(ace.Context, roleProvider, roleContext);
@@ -187,10 +189,9 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 					{ }
 				finally
 					{
-					// If the AdminContextPool getter throws, acp is still null here and this line
-					// raises a NullReferenceException that replaces the original error.
-					// ReturnContext may also receive a null ace when GrabContext fails.
-					acp.ReturnContext(ace);
+					// Only a context that was grabbed goes back to the pool.
+					if (ace != null)
+						acp.ReturnContext(ace);
 					}
 				}
 			}
@@ -212,6 +213,8 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 				try
 					{
 					acp = AdminContextPool;
+					if (acp == null)
+						throw new AccessManagerException("Administration context pool is not configured.");
 					ace = acp.GrabContext();
 
 					IBM.Taltavel.AccessManager.Net.RoleProvider.Active.SetCurrentRoleContext(ace.Context, roleContext);
@@ -232,7 +235,8 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 					{
 					// The context goes back to the pool whether or not validation succeeded, so a
 					// failed check does not drain the pool.
-					acp.ReturnContext(ace);
+					if (ace != null)
+						acp.ReturnContext(ace);
 					}
 				}
 			}
@@ -431,9 +435,11 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 					string via = nvc[VIA_RECIPIENTS];
 					if (via != null && via.Length > 0)
 						{
-						viaRecipients = via.Trim().Split(new char[]{','});
-						for (int i = 0; i < viaRecipients.Length; ++i)
-							viaRecipients[i] = viaRecipients[i].Trim();
+						// The list is trimmed before it is shared with other requests.
+						string[] recipients = via.Trim().Split(new char[]{','});
+						for (int i = 0; i < recipients.Length; ++i)
+							recipients[i] = recipients[i].Trim();
+						viaRecipients = recipients;
 						}
 					}
 				return viaRecipients;
