@@ -298,7 +298,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 
 						int numSegments = Convert.ToInt32(numSegmentsValue.Trim(), CultureInfo.InvariantCulture.NumberFormat);
 						StringBuilder segmentedValue = new StringBuilder();
-						bool segmentError = true;
+						bool segmentsComplete = true;
 
 						for(int i = 1; i <= numSegments; i++)
 						{
@@ -307,7 +307,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 							if(headerValueSegment == null)
 							{
                                 headerValue = null;
-								segmentError = false;
+								segmentsComplete = false;
 								break;
 							}
 							else
@@ -316,7 +316,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 							}
 						}
 
-						if(segmentError && numSegments > 0)
+						if(segmentsComplete && numSegments > 0)
 						{
 							headerValue = segmentedValue.ToString();
 							headerName += "_SEGMENTS";

@@ -208,7 +208,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
                             //Use a work array, so that there could be extra roles; e.g. Administrator
                             String[] workRoles = new string[rawRoles.Length];
 
-                            String azn_role_regex;
+                            String roleRegex;
                             int count = 0;
 
                             // Make sure that the role will be in the case specified.
@@ -217,11 +217,11 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 
                             if (WebConfig.RoleProvider.Equals(GROUP_ROLE_PROVIDER))
                             {
-                                azn_role_regex = "^\"" + WebConfig.RoleContext + "/(?<Role>.*)\"";
+                                roleRegex = "^\"" + WebConfig.RoleContext + "/(?<Role>.*)\"";
                             }
                             else if (WebConfig.RoleProvider.Equals(AZN_ROLE_PROVIDER))
                             {
-                                azn_role_regex = "^\"AMNET-" + WebConfig.RoleContext + "-(?<Role>.*)\"";
+                                roleRegex = "^\"AMNET-" + WebConfig.RoleContext + "-(?<Role>.*)\"";
                             }
                             else
                             {
@@ -230,7 +230,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
                             // Go through the raw roles, adding only the ones that start with the role context.
                             foreach (String str in rawRoles)
                             {
-                                Match m = Regex.Match(str, azn_role_regex, RegexOptions.CultureInvariant);
+                                Match m = Regex.Match(str, roleRegex, RegexOptions.CultureInvariant);
                                 if (m.Success)
                                 {
                                     workRoles[count++] = m.Groups["Role"].Value;

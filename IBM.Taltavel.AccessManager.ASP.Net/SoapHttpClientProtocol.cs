@@ -168,34 +168,34 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 							if (injectionSettings.InjectBasicAuthHeader) 
 							{
 								String basicAuthBase64 = null;
-								String basicAuthUtf8 = null;
+								String basicAuthPlain = null;
 												
 								if (injectionSettings.InjectBasicAuthUserId)
 								{
-									basicAuthUtf8 = tpIdentity.Name;
+									basicAuthPlain = tpIdentity.Name;
 								} 
 								else
 								{
-									basicAuthUtf8 = BasicAuthFiller;
+									basicAuthPlain = BasicAuthFiller;
 								}
 
 								// Example: user "alice" with no stored password gives
 								// "alice:unused", which Base64 turns into "Basic
 								// YWxpY2U6dW51c2Vk".
-								basicAuthUtf8 += ":";
+								basicAuthPlain += ":";
 												
 								if (injectionSettings.InjectBasicAuthPassword)
 								{
-									basicAuthUtf8 += injectionSettings.BasicAuthPassword;
+									basicAuthPlain += injectionSettings.BasicAuthPassword;
 								}
 								else
 								{
-									basicAuthUtf8 += BasicAuthFiller;
+									basicAuthPlain += BasicAuthFiller;
 								}
 
 								// ASCII encoding turns any non-ASCII character in the name or
 								// password into '?'.
-								byte[] asciiBytes = Encoding.ASCII.GetBytes(basicAuthUtf8);
+								byte[] asciiBytes = Encoding.ASCII.GetBytes(basicAuthPlain);
 								basicAuthBase64 = Convert.ToBase64String(asciiBytes);
 								basicAuthBase64 = "Basic " + basicAuthBase64;
 								webRequest.Headers.Add("Authorization", basicAuthBase64); 

@@ -267,7 +267,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 
 				// The lock ensures only one caller builds the pool and starts its stats thread.
 				// The null check inside it keeps later callers from building a second pool.
-				lock (lo) // make sure we don't start 2 threads, this is just for initialization
+				lock (poolLock) // make sure we don't start 2 threads, this is just for initialization
 					{
 					if (acp == null)
 						{
@@ -306,9 +306,9 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 								// The config value is in seconds and is passed on in milliseconds,
 								// so 30 becomes 30000. A value above 2147483 overflows the int
 								// multiplication.
-								int statsIntervalInSeconds = 1000 *
+								int statsIntervalInMilliseconds = 1000 *
 									Convert.ToInt32(statsInterval, CultureInfo.InvariantCulture.NumberFormat);
-								acp.StartStatsThread(statsIntervalInSeconds);
+								acp.StartStatsThread(statsIntervalInMilliseconds);
 								}
 							}
 						}
@@ -628,7 +628,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 		/// </summary>
 		private static DataProtector dp = new DataProtector(DataProtector.Store.ApacheWebServerPlugin);
 
-		private static object lo = new Object();
+		private static object poolLock = new Object();
 
 		private static AdminContextPool acp = null;
 

@@ -222,10 +222,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int rsp = 0;
 
 			// Create a new acl
-			int handle = ivadmin_acl_create(ctxt.GetContext(), aclid, out rsp);
+			int status = ivadmin_acl_create(ctxt.GetContext(), aclid, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 		}
 
 
@@ -241,10 +241,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int rsp = 0;
 
 			// Delete the acl
-			int handle = ivadmin_acl_delete(ctxt.GetContext(), aclid, out rsp);
+			int status = ivadmin_acl_delete(ctxt.GetContext(), aclid, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 		}
 
 
@@ -272,10 +272,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			string[] ids;
 
 			// Get the list of acl ids 
-			int handle = ivadmin_acl_list(ctxt.GetContext(), out count, out aclids, out rsp);
+			int status = ivadmin_acl_list(ctxt.GetContext(), out count, out aclids, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 			// now convert the returned information into a managed string array
 			ids = new string[count];
@@ -308,10 +308,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int rsp = 0;
 
 			// set the user
-			int handle = ivadmin_acl_setuser( ctxt.GetContext(), aclid, userid, actions, out rsp);
+			int status = ivadmin_acl_setuser( ctxt.GetContext(), aclid, userid, actions, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 		}
 
@@ -330,10 +330,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int rsp = 0;
 
 			// set the group
-			int handle = ivadmin_acl_setgroup( ctxt.GetContext(), aclid, groupid, actions, out rsp);
+			int status = ivadmin_acl_setgroup( ctxt.GetContext(), aclid, groupid, actions, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 		}
 	
@@ -351,10 +351,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int rsp = 0;
 
 			// set any-other
-			int handle = ivadmin_acl_setanyother( ctxt.GetContext(), aclid, actions, out rsp);
+			int status = ivadmin_acl_setanyother( ctxt.GetContext(), aclid, actions, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 		}
 
 
@@ -371,10 +371,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int rsp = 0;
 
 			// set unauth
-			int handle = ivadmin_acl_setunauth( ctxt.GetContext(), aclid, actions, out rsp);
+			int status = ivadmin_acl_setunauth( ctxt.GetContext(), aclid, actions, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 		}
 
 
@@ -389,10 +389,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int rsp = 0;
 
 			// remove the user
-			int handle = ivadmin_acl_removeuser( ctxt.GetContext(), aclid, userid, out rsp);
+			int status = ivadmin_acl_removeuser( ctxt.GetContext(), aclid, userid, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 		}
 
@@ -409,10 +409,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int rsp = 0;
 
 			// remove the group
-			int handle = ivadmin_acl_removegroup( ctxt.GetContext(), aclid, groupid, out rsp);
+			int status = ivadmin_acl_removegroup( ctxt.GetContext(), aclid, groupid, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 		}
 
 
@@ -426,10 +426,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int rsp = 0;
 
 			// remove any-other
-			int handle = ivadmin_acl_removeanyother( ctxt.GetContext(), aclid, out rsp);
+			int status = ivadmin_acl_removeanyother( ctxt.GetContext(), aclid, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 		}
 
 
@@ -443,10 +443,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int rsp = 0;
 
 			// remove unauth
-			int handle = ivadmin_acl_removeunauth( ctxt.GetContext(), aclid, out rsp);
+			int status = ivadmin_acl_removeunauth( ctxt.GetContext(), aclid, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 		}
 
 
@@ -464,9 +464,9 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int acl = 0;
 
 			// get the acl
-			int handle = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
+			int status = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 			// The policy string is fetched before the ACL handle is freed. The code treats the
 			// returned string as separate memory, which it frees through CopyAndFree later.
@@ -503,12 +503,12 @@ namespace IBM.Taltavel.AccessManager.Admin
 			string[] users;
 
 			// get the acl
-			int handle = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
+			int status = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 			// get list of user policy
-			handle = ivadmin_acl_listusers(acl, out count, out userids);
+			status = ivadmin_acl_listusers(acl, out count, out userids);
 			// release memory
 			AdminApiMemMgmt.Free( acl );
 
@@ -544,9 +544,9 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int acl = 0;
 
 			// get the acl
-			int handle = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
+			int status = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 			// The group policy is read before the ACL handle is freed. A zero result means no
 			// entry exists.
@@ -582,12 +582,12 @@ namespace IBM.Taltavel.AccessManager.Admin
 			string[] groups;
 
 			// get the acl
-			int handle = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
+			int status = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 			// get list of group policy
-			handle = ivadmin_acl_listgroups(acl, out count, out groupids);
+			status = ivadmin_acl_listgroups(acl, out count, out groupids);
 			// release memory
 			AdminApiMemMgmt.Free( acl );
 
@@ -620,9 +620,9 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int acl = 0;
 
 			// get the acl
-			int handle = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
+			int status = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 			// The any-other policy is fetched before the handle is released. Zero means none is
 			// set.
@@ -655,9 +655,9 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int acl = 0;
 
 			// get the acl
-			int handle = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
+			int status = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 			// The unauthenticated policy is fetched before the handle is released. Zero means none
 			// is set.
@@ -691,9 +691,9 @@ namespace IBM.Taltavel.AccessManager.Admin
 				int rsp = 0;
 				int acl = 0;
 				// try to get information on the Acl
-				int handle = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
+				int status = ivadmin_acl_get(ctxt.GetContext(), aclid, out acl, out rsp);
 				// process the response, will throw an exception if needed
-				AdminResponse.Process( handle, rsp );
+				AdminResponse.Process( status, rsp );
 
 				// release the memory
 				AdminApiMemMgmt.Free( acl );

@@ -41,7 +41,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 
 
 		/// <summary>
-		/// Every native call returns a handle and writes a response code to rsp. Both go to
+		/// Every native call returns a status and writes a response handle to rsp. Both go to
 		/// AdminResponse.Process, which turns errors into AdminException.
 		/// </summary>
 		[DllImport("pdadminapi")]
@@ -169,9 +169,9 @@ namespace IBM.Taltavel.AccessManager.Admin
 		{
 			int rsp = 0;
 
-			int handle = ivadmin_group_setdescription(ctxt.GetContext(), groupid, description, out rsp);
+			int status = ivadmin_group_setdescription(ctxt.GetContext(), groupid, description, out rsp);
 
-			AdminResponse.Process(handle, rsp);
+			AdminResponse.Process(status, rsp);
 		}
 
 
@@ -194,10 +194,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int reg_group = 0;
 			// Each getter fetches the group record fresh from the server, so it makes one server
 			// round trip per call.
-			int handle = ivadmin_group_get(ctxt.GetContext(), groupid, out reg_group, out rsp);
+			int status = ivadmin_group_get(ctxt.GetContext(), groupid, out reg_group, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 
 			// Now we should fetch the DN
@@ -219,10 +219,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 
 			int rsp = 0;
 			int reg_group = 0;
-			int handle = ivadmin_group_get(ctxt.GetContext(), groupid, out reg_group, out rsp);
+			int status = ivadmin_group_get(ctxt.GetContext(), groupid, out reg_group, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 			// Now we should fetch the CN
 			string cn = AdminApiMemMgmt.Copy(ivadmin_group_getcn(reg_group));
@@ -243,10 +243,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 
 			int rsp = 0;
 			int reg_group = 0;
-			int handle = ivadmin_group_get(ctxt.GetContext(), groupid, out reg_group, out rsp);
+			int status = ivadmin_group_get(ctxt.GetContext(), groupid, out reg_group, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 			// Now we should fetch the description
 			string desc = AdminApiMemMgmt.Copy(ivadmin_group_getdescription(reg_group));
@@ -274,10 +274,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 
 			// users.Length is sent as the count, so a null array throws NullReferenceException
 			// before any native call. An empty array sends a count of 0.
-			int handle = ivadmin_group_addmembers(ctxt.GetContext(), groupid, users.Length, users, out rsp);
+			int status = ivadmin_group_addmembers(ctxt.GetContext(), groupid, users.Length, users, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 		}
 
 
@@ -296,10 +296,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 
 			// users.Length is sent as the count, so a null array throws NullReferenceException
 			// before any native call.
-			int handle = ivadmin_group_removemembers(ctxt.GetContext(), groupid, users.Length, users, out rsp);
+			int status = ivadmin_group_removemembers(ctxt.GetContext(), groupid, users.Length, users, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 		}
 
 
@@ -315,10 +315,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int count;
 			string[] mems;
 
-			int handle = ivadmin_group_getmembers(ctxt.GetContext(), groupid, out count, out members, out rsp);
+			int status = ivadmin_group_getmembers(ctxt.GetContext(), groupid, out count, out members, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 			// now convert the returned information into a managed string array
 			mems = new string[count];
@@ -392,10 +392,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int rsp = 0;
 
 			// Create a new group
-			int handle = ivadmin_group_create2(ctxt.GetContext(), groupid, dn, cn, container, out rsp);
+			int status = ivadmin_group_create2(ctxt.GetContext(), groupid, dn, cn, container, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 		}
 
 
@@ -415,10 +415,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int rsp = 0;
 
 			// Import a group
-			int handle = ivadmin_group_import2(ctxt.GetContext(), groupid, dn, container, out rsp);
+			int status = ivadmin_group_import2(ctxt.GetContext(), groupid, dn, container, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 		}
 
 
@@ -436,10 +436,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 
 			// registry selects whether the group is also removed from the registry, or only from
 			// the Authorization Server.
-			int handle = ivadmin_group_delete2(ctxt.GetContext(), groupid, registry, out rsp);
+			int status = ivadmin_group_delete2(ctxt.GetContext(), groupid, registry, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 		}
 
 
@@ -457,31 +457,31 @@ namespace IBM.Taltavel.AccessManager.Admin
 
 			int rsp = 0;
 
-			char** users;
+			char** groupids;
 			int count = 0;
-			string[] userids;
+			string[] groups;
 
 			// Get the list of groups
-			int handle = ivadmin_group_list(ctxt.GetContext(), pattern, maxReturn, out count, out users, out rsp);
+			int status = ivadmin_group_list(ctxt.GetContext(), pattern, maxReturn, out count, out groupids, out rsp);
 
 			// process the response, will throw an exception if needed
-			AdminResponse.Process( handle, rsp );
+			AdminResponse.Process( status, rsp );
 
 			// now convert the returned information into a managed string array
-			userids = new string[count];
+			groups = new string[count];
 
 			// The native array is copied and freed entry by entry, then the array is freed. The
 			// same order is used in every list method.
 			for ( int i=0; i<count; i++ )
 			{
-				userids[i] = AdminApiMemMgmt.CopyAndFree(*(int*)(users+i));
+				groups[i] = AdminApiMemMgmt.CopyAndFree(*(int*)(groupids+i));
 			}
 
 			// release memory
-			AdminApiMemMgmt.Free( (int) users );
+			AdminApiMemMgmt.Free( (int) groupids );
 
 			// return the data
-			return userids;
+			return groups;
 		}
 
 
@@ -501,10 +501,10 @@ namespace IBM.Taltavel.AccessManager.Admin
 			{
 				int rsp = 0;
 				int reg_group = 0;
-				int handle = ivadmin_group_get(ctxt.GetContext(), groupid, out reg_group, out rsp);
+				int status = ivadmin_group_get(ctxt.GetContext(), groupid, out reg_group, out rsp);
 
 				// process the response, will throw an exception if needed
-				AdminResponse.Process( handle, rsp );
+				AdminResponse.Process( status, rsp );
 
 				// release memory
 				AdminApiMemMgmt.Free(reg_group);

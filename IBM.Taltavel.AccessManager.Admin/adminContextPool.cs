@@ -392,11 +392,11 @@ namespace IBM.Taltavel.AccessManager.Admin
       /// <summary>
       /// A reference to the AdminContextPool that created this instance.
       /// </summary>
-      private AdminContextPool acpe;
+      private AdminContextPool pool;
 
-      public StatsThread(AdminContextPool acpe, int intervalMS)
+      public StatsThread(AdminContextPool pool, int intervalMS)
       {
-	this.acpe = acpe;
+	this.pool = pool;
 	this.interval = intervalMS;
       }
 
@@ -406,22 +406,22 @@ namespace IBM.Taltavel.AccessManager.Admin
       public void StatsPrinter()
       {
 	// Statistics may be taken mid-change since they are read without the pool lock.
-	while(!acpe.disposed)
+	while(!pool.disposed)
 	  {
 	    // sleep for the allotted time
 	    Thread.Sleep(interval);
 	    
 	    // get the stats
-	    AMTrace.Trace("amnet.admin", TraceLevel.Info, "AdminContextPool.Stats pool size: " + acpe.PoolSize);
-	    AMTrace.Trace("amnet.admin", TraceLevel.Info, "AdminContextPool.Stats free contexts: " + acpe.FreeContexts);
-	    AMTrace.Trace("amnet.admin", TraceLevel.Info, "AdminContextPool.Stats blocked grabbers: " + acpe.BlockedGrabbers);
+	    AMTrace.Trace("amnet.admin", TraceLevel.Info, "AdminContextPool.Stats pool size: " + pool.PoolSize);
+	    AMTrace.Trace("amnet.admin", TraceLevel.Info, "AdminContextPool.Stats free contexts: " + pool.FreeContexts);
+	    AMTrace.Trace("amnet.admin", TraceLevel.Info, "AdminContextPool.Stats blocked grabbers: " + pool.BlockedGrabbers);
 
 	    // Only dump the context stack traces if one is in use; the lock keeps a Dispose from
 	    // clearing the contexts meanwhile.
-	    lock (acpe)
-	      for (int i = 0; i < acpe.PoolSize; i++)
-	        if (acpe.EltInUse(i))
-		  AMTrace.Trace("amnet.admin", TraceLevel.Info, "AdminContextPool.Stats context " + i + " usage:\n" + acpe.GetCallStack(i));
+	    lock (pool)
+	      for (int i = 0; i < pool.PoolSize; i++)
+	        if (pool.EltInUse(i))
+		  AMTrace.Trace("amnet.admin", TraceLevel.Info, "AdminContextPool.Stats context " + i + " usage:\n" + pool.GetCallStack(i));
 	  }
       }
     }

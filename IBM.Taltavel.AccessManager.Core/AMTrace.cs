@@ -12,7 +12,7 @@ namespace IBM.Taltavel.AccessManager.Core
 	/// </summary>
 	public sealed class AMTrace
 	{
-		private static object lo = new Object();
+		private static object traceLock = new Object();
 
 		private static string traceFile = null;
 
@@ -28,7 +28,7 @@ namespace IBM.Taltavel.AccessManager.Core
 		/// <param name="file">The path of the trace file.</param>
 		public static void Init(string file)
 		{
-			lock (lo)
+			lock (traceLock)
 			{
 				traceFile = file;
 			}
@@ -41,7 +41,7 @@ namespace IBM.Taltavel.AccessManager.Core
 		/// <param name="level">The most detailed level written for the category.</param>
 		public static void SetTraceLevel(string category, TraceLevel level)
 		{
-			lock (lo)
+			lock (traceLock)
 			{
 				levels[category] = level;
 			}
@@ -55,7 +55,7 @@ namespace IBM.Taltavel.AccessManager.Core
 		/// <param name="message">The message.</param>
 		public static void Trace(string category, TraceLevel level, string message)
 		{
-			lock (lo)
+			lock (traceLock)
 			{
 				if (traceFile == null || level == TraceLevel.Off || levels[category] == null
 					|| (TraceLevel)levels[category] < level)

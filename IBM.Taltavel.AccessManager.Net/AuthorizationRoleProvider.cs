@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using WLA = IBM.Taltavel.AccessManager.Admin;
 using IBM.Taltavel.AccessManager.Admin;
 using IBM.Taltavel.AccessManager.Core;
 using System.Collections;

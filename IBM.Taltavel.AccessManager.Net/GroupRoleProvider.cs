@@ -336,7 +336,7 @@ namespace IBM.Taltavel.AccessManager.Net
         {
             AMTrace.Trace("amnet.net", TraceLevel.Verbose, "GroupRoleProvider.CreateRole(): entry.");
 
-            String objectSpaceName;
+            String groupName;
 
             // Sanity checks
             if (ctxt == null)
@@ -379,14 +379,14 @@ namespace IBM.Taltavel.AccessManager.Net
                 throw new AccessManagerException("Role DN suffix has not been specified.");
             }
             
-            objectSpaceName = BuildGroupName(roleContext, roleName);          
+            groupName = BuildGroupName(roleContext, roleName);          
 
             // The registry entry DN is prefix + "context/role" + suffix, and the group name and
             // description are both the context-qualified name.
             Group.Create( ctxt, 
-                          objectSpaceName, 
-                          _RoleDNPrefix + objectSpaceName + _RoleDNSuffix, 
-                          objectSpaceName, 
+                          groupName, 
+                          _RoleDNPrefix + groupName + _RoleDNSuffix, 
+                          groupName, 
                           null 
             );
 
@@ -511,12 +511,12 @@ namespace IBM.Taltavel.AccessManager.Net
                 throw new AccessManagerException("Role name is invalid.");
             }
 
-            String objectSpaceName = BuildGroupName(roleContext, role);
+            String groupName = BuildGroupName(roleContext, role);
 
             // Check if the group exists.
-            bSuccess = Group.Exists(ctxt, objectSpaceName);
+            bSuccess = Group.Exists(ctxt, groupName);
 
-            AMTrace.Trace("amnet.net", TraceLevel.Info, "Role " + objectSpaceName + " exists in TAM: " + bSuccess);
+            AMTrace.Trace("amnet.net", TraceLevel.Info, "Role " + groupName + " exists in TAM: " + bSuccess);
 
             AMTrace.Trace("amnet.net", TraceLevel.Verbose, "GroupRoleProvider.RoleExists(): exit.");
             return (bSuccess);
