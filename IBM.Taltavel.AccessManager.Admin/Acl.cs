@@ -479,8 +479,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			if (policy != 0) 
 			{
 				// if we get a non-null policy, convert to string and return
-				string pol = AdminApiMemMgmt.CopyAndFree(policy);
-				return pol;
+				return AdminApiMemMgmt.CopyAndFree(policy);
 			}
 
 			// otherwise return null
@@ -558,8 +557,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			if (policy != 0) 
 			{
 				// if we get a non-null policy, convert to string and return
-				string pol = AdminApiMemMgmt.CopyAndFree(policy);
-				return pol;
+				return AdminApiMemMgmt.CopyAndFree(policy);
 			}
 
 			// otherwise return null
@@ -633,8 +631,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			if (policy != 0) 
 			{
 				// if we get a non-null policy, convert to string and return
-				string pol = AdminApiMemMgmt.CopyAndFree(policy);
-				return pol;
+				return AdminApiMemMgmt.CopyAndFree(policy);
 			}
 
 			// otherwise return null
@@ -668,8 +665,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			if (policy != 0) 
 			{
 				// if we get a non-null policy, convert to string and return
-				string pol = AdminApiMemMgmt.CopyAndFree(policy);
-				return pol;
+				return AdminApiMemMgmt.CopyAndFree(policy);
 			}
 
 			// otherwise return null

@@ -89,7 +89,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			for (int i = 0; i < count; i ++)
 			{
 				// Each name is copied and freed in turn, and then the list array is freed.
-				osnames[i] = (string)AdminApiMemMgmt.CopyAndFree((int)osnamelist[i]);
+				osnames[i] = AdminApiMemMgmt.CopyAndFree((int)osnamelist[i]);
 			}
 			AdminApiMemMgmt.Free((int)osnamelist);
 			return (osnames);

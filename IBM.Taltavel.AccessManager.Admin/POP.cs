@@ -410,7 +410,7 @@ namespace IBM.Taltavel.AccessManager.Admin
                         result[i] = new IPAuth();
                         result[i].Network.Network.Address = networks[i];
                         result[i].Network.Netmask.Address = netmasks[i];
-                        result[i].AuthnLevel = (int)authMethods[i];
+                        result[i].AuthnLevel = authMethods[i];
                     }
                 }
                 else
@@ -825,7 +825,7 @@ namespace IBM.Taltavel.AccessManager.Admin
         /// <returns>description String value.</returns>
         public String GetDescription(AdminContext ctx)
         {
-            int rule = 0; ;
+            int rule = 0;
             int rspHandle = 0;
 
             int retval = ivadmin_authzrule_get(ctx.GetContext(), ruleId, out rule, out rspHandle);
@@ -847,7 +847,7 @@ namespace IBM.Taltavel.AccessManager.Admin
         /// <returns>ruleText String value.</returns>
         public String GetRuleText(AdminContext ctx)
         {
-            int rule = 0; ;
+            int rule = 0;
             int rspHandle = 0;
 
             int retval = ivadmin_authzrule_get(ctx.GetContext(), ruleId, out rule, out rspHandle);
@@ -868,7 +868,7 @@ namespace IBM.Taltavel.AccessManager.Admin
         /// <returns>failReason String value.</returns>
         public String GetFailReason(AdminContext ctx)
         {
-            int rule = 0; ;
+            int rule = 0;
             int rspHandle = 0;
 
             int retval = ivadmin_authzrule_get(ctx.GetContext(), ruleId, out rule, out rspHandle);

@@ -507,7 +507,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int id = ProtObj.ivadmin_protobj_getaclid(protobj);
 			if (id != 0)
 			{
-				aclid = (string)AdminApiMemMgmt.Copy(id);
+				aclid = AdminApiMemMgmt.Copy(id);
 				if (aclid != null)
 				{
 					if (aclid.Length == 0)
@@ -547,7 +547,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 
 			int acl = ProtObj.ivadmin_protobj_geteffaclid(protobj);
 			// Unlike GetAclId, the result is passed through without the zero or empty check.
-			string aclId = (string)AdminApiMemMgmt.Copy(acl);
+			string aclId = AdminApiMemMgmt.Copy(acl);
 			AdminApiMemMgmt.Free(protobj);
 			return(aclId);
 		}
@@ -577,7 +577,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			}
 
 			int desc = ProtObj.ivadmin_protobj_getdesc(protobj);
-			string description = (string)AdminApiMemMgmt.Copy(desc);
+			string description = AdminApiMemMgmt.Copy(desc);
 			AdminApiMemMgmt.Free(protobj);
 			return(description);
 		}
@@ -613,7 +613,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int id = ProtObj.ivadmin_protobj_getpopid(protobj);
 			if (id != 0)
 			{
-				popid = (string)AdminApiMemMgmt.Copy(id);
+				popid = AdminApiMemMgmt.Copy(id);
 				if (popid != null)
 				{
 					if (popid.Length == 0)
@@ -651,7 +651,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			}
 
 			int pop = ProtObj.ivadmin_protobj_geteffpopid(protobj);
-			string popId = (string)AdminApiMemMgmt.Copy(pop);
+			string popId = AdminApiMemMgmt.Copy(pop);
 			AdminApiMemMgmt.Free(protobj);
 			return(popId);
 		}
@@ -686,7 +686,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			int id = ProtObj.ivadmin_protobj_getauthzruleid(protobj);
 			if (id != 0)
 			{
-				ruleid = (string)AdminApiMemMgmt.Copy(id);
+				ruleid = AdminApiMemMgmt.Copy(id);
 				if (ruleid != null)
 				{
 					if (ruleid.Length == 0)
@@ -724,7 +724,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			}
 
 			int rule = ProtObj.ivadmin_protobj_geteffauthzruleid(protobj);
-			string ruleId = (string)AdminApiMemMgmt.Copy(rule);
+			string ruleId = AdminApiMemMgmt.Copy(rule);
 			AdminApiMemMgmt.Free(protobj);
 			return(ruleId);
 		}
@@ -828,7 +828,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			string[] objs = new string[count];
 			for (int i = 0; i < count; i ++)
 			{
-				objs[i] = (string) AdminApiMemMgmt.CopyAndFree((int)objslist[i]);
+				objs[i] = AdminApiMemMgmt.CopyAndFree((int)objslist[i]);
 			}
 			// The outer list is freed after every entry has been copied and released.
 			AdminApiMemMgmt.Free((int)objslist);

@@ -89,7 +89,7 @@ namespace IBM.Taltavel.AccessManager.Net
 	// With no mapping the original credential error is raised again, so the caller sees why the
 	// login name itself failed.
 	if (user == null)
-	  throw new AznException(((Exception)azne).Message);  // User has not mapped principal name; need to set it up.
+	  throw new AznException(azne.Message);  // User has not mapped principal name; need to set it up.
         AMTrace.Trace("amnet.net", TraceLevel.Verbose, "Trying to build credential for "+user+".");
 	// A failure here is not caught and leaves the constructor with no identity built.
 	creds = new Creds(user);

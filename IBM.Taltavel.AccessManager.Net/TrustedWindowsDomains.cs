@@ -115,8 +115,7 @@ namespace IBM.Taltavel.AccessManager.Net
     /// <param name="ctxt">Admin configuration to operate on.</param> 
     public static String[] List( AdminContext ctxt )
     {
-      String[] list = null;
-      list = ProtObj.List( ctxt, TRUST_OBJECTSPACE_ROOT);
+      String[] list = ProtObj.List( ctxt, TRUST_OBJECTSPACE_ROOT);
 
       if (list != null) {
 	for( int i=0; i<list.Length; i++ ) {
