@@ -60,7 +60,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
         public AccessManagerAuthenticator()
 		{
 			StatsEvent evt = new StatsEvent();
-			evt.EventName = "aspnet.lifecycle.construct";
+			evt.EventName = StatsThread.LIFECYCLE_CONSTRUCT;
 			evt.Start();
 			
 			lock(constructorLock)
@@ -98,7 +98,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
         ~AccessManagerAuthenticator()
 		{
 			StatsEvent evt = new StatsEvent();
-			evt.EventName = "aspnet.lifecycle.destruct";
+			evt.EventName = StatsThread.LIFECYCLE_DESTRUCT;
 			evt.Start();
 			
 			evt.Finish();
@@ -112,7 +112,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
         public void Init(HttpApplication app)
 		{
 			StatsEvent evt = new StatsEvent();
-			evt.EventName = "aspnet.lifecycle.init";
+			evt.EventName = StatsThread.LIFECYCLE_INIT;
 			evt.Start();
 			
 			lock(initializationLock)
@@ -137,7 +137,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
         public void Dispose()
 		{
 			StatsEvent evt = new StatsEvent();
-			evt.EventName = "aspnet.lifecycle.dispose";
+			evt.EventName = StatsThread.LIFECYCLE_DISPOSE;
 			evt.Start();
 			
 			AMTrace.Trace(componentName, System.Diagnostics.TraceLevel.Verbose, "AccessManagerAuthenticator.Dispose(): entry.");
@@ -174,7 +174,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 			AMTrace.Trace(componentName, System.Diagnostics.TraceLevel.Verbose, "Requested URL: " + request.Url.OriginalString);
 			
 			StatsEvent evt = new StatsEvent();
-			evt.EventName = "aspnet.trust.failure";
+			evt.EventName = StatsThread.TRUST_FAILURE;
 			evt.Start();
 			
 			if(!String.IsNullOrEmpty(WebConfig.DefaultDocument) && Regex.IsMatch(request.Url.OriginalString, BLANK_URL_REGEX))
@@ -251,7 +251,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 				}
 				
 				AMTrace.Trace(componentName, System.Diagnostics.TraceLevel.Verbose, "Connection is trusted.");
-				evt.EventName = "aspnet.authn.failure";
+				evt.EventName = StatsThread.AUTHN_FAILURE;
 				
 				if(WebConfig.SessionCacheCreated)
 				{
@@ -267,7 +267,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 							if(principal != null)
 							{
 								AMTrace.Trace(componentName, System.Diagnostics.TraceLevel.Verbose, "Session retrieved from session cache.");
-								evt.EventName = "aspnet.cache.hit";
+								evt.EventName = StatsThread.CACHE_HIT;
 							}
 						}
 						else
@@ -319,7 +319,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 						if(segmentsComplete && numSegments > 0)
 						{
 							headerValue = segmentedValue.ToString();
-							headerName += "_SEGMENTS";
+							headerName += "_" + IDENTITY_SEGMENTS;
 						}
 						else
 						{
@@ -379,7 +379,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 					principal = new AccessManagerPrincipal(identity);
                     AMTrace.Trace(componentName, System.Diagnostics.TraceLevel.Verbose, "AccessManagerPrincipal created.");
                     
-                    evt.EventName = "aspnet.authn.success";
+                    evt.EventName = StatsThread.AUTHN_SUCCESS;
 				}
 				else
 				{
@@ -389,7 +389,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 				context.User = principal;
 				AMTrace.Trace(componentName, System.Diagnostics.TraceLevel.Verbose, "Authenticated user is " + principal.Identity.Name + ".");
 				
-				if(WebConfig.SessionCacheCreated && !evt.EventName.Equals("aspnet.cache.hit"))
+				if(WebConfig.SessionCacheCreated && !evt.EventName.Equals(StatsThread.CACHE_HIT))
 				{
 					if(WebConfig.SessionIdHeader != null && WebConfig.SessionIdHeader.Length != 0)
 					{

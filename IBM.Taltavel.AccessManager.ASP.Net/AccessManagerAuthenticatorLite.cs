@@ -22,7 +22,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
         {
             // Stats for init request.
             StatsEvent evt = new StatsEvent();
-            evt.EventName = "aspnet.lifecycle.init";
+            evt.EventName = StatsThread.LIFECYCLE_INIT;
             evt.Start();
 
             AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "AccessManagerAuthenticatorLite.Init(): entry.");
@@ -47,7 +47,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 
             // Stats for the request.
             StatsEvent evt = new StatsEvent();
-            evt.EventName = "aspnet.trust.failure";
+            evt.EventName = StatsThread.TRUST_FAILURE;
             evt.Start();
 
             // Check to see if request is for web root.  If so, use default.aspx.
@@ -111,7 +111,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
                 }
                 AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Connection is trusted.");
                 // Trust is established; the event counts as an authn failure until authentication succeeds.
-                evt.EventName = "aspnet.authn.failure";
+                evt.EventName = StatsThread.AUTHN_FAILURE;
 
                 // Check session cache, if it is there, then we don't have to authenticate.
                 if (WebConfig.SessionCacheCreated)
@@ -136,7 +136,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
                                 AMTrace.Trace("amnet.asp.net", System.Diagnostics.TraceLevel.Verbose, "Session retrieved from session cache.");
 
                                 // Stats: Set the event name. 
-                                evt.EventName = "aspnet.cache.hit";
+                                evt.EventName = StatsThread.CACHE_HIT;
                             }
                         }
                         else
@@ -252,7 +252,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
                     }
 
                     // Stats: Set the event name.
-                    evt.EventName = "aspnet.authn.success";
+                    evt.EventName = StatsThread.AUTHN_SUCCESS;
                 }
                 else
                 {
@@ -269,7 +269,7 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
                 // ... only do this if the user is from router and not there already.
 
                 if (WebConfig.SessionCacheCreated &&
-                    !evt.EventName.Equals("aspnet.cache.hit"))
+                    !evt.EventName.Equals(StatsThread.CACHE_HIT))
                 {
                     if (WebConfig.SessionIdHeader != null &&
                         WebConfig.SessionIdHeader.Length > 0)

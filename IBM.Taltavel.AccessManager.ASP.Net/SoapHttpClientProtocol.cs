@@ -139,11 +139,9 @@ namespace IBM.Taltavel.AccessManager.ASP.Net
 							}
 							else
 							{
-							    // The action string is written out here and must stay in step with
-							    // ProxyAction.
 							    AMTrace.Trace("amnet.asp.net", TraceLevel.Verbose, "GetWebRequest(): Proxy authorization check succeeded (" +
 											  tpIdentity.Name + "," +
-											  cachedServiceURI + ",[AMNET]p).");
+											  cachedServiceURI + "," + ProxyAction + ").");
 							}
 
 							// inject if required

@@ -488,7 +488,7 @@ namespace IBM.Taltavel.AccessManager.Admin
         {
             int rspHandle;
             // The bool is mapped to 1 for true and 0 for false for the native call.
-            int retval = ivadmin_pop_setwarnmode(ctx.GetContext(), popId, warningMode ? 1 : 0, out rspHandle);
+            int retval = ivadmin_pop_setwarnmode(ctx.GetContext(), popId, warningMode ? AdminConstants.IVADMIN_TRUE : AdminConstants.IVADMIN_FALSE, out rspHandle);
             AdminResponse.Process(retval, rspHandle);
         }
 

@@ -75,7 +75,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 			string ssouserid, string ssopassword)
 		{
 			int rsp = 0;
-			int rc = ivadmin_ssocred_create(ctxt.GetContext(), target, 0, userid,
+			int rc = ivadmin_ssocred_create(ctxt.GetContext(), target, AdminConstants.IVADMIN_SSOCRED_SSOWEB, userid,
 				ssouserid, ssopassword, out rsp);
 			AdminResponse.Process(rc, rsp);
 		}
@@ -93,7 +93,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 		public static void Delete(AdminContext ctxt, string target, string userid)
 		{
 			int rsp = 0;
-			int rc = ivadmin_ssocred_delete(ctxt.GetContext(), target, 0, userid,
+			int rc = ivadmin_ssocred_delete(ctxt.GetContext(), target, AdminConstants.IVADMIN_SSOCRED_SSOWEB, userid,
 				out rsp);
 			AdminResponse.Process(rc, rsp);
 		}
@@ -109,7 +109,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 		public void Set(AdminContext ctxt, string ssouserid, string ssopassword)
 		{
 			int rsp = 0;
-			int rc = ivadmin_ssocred_set(ctxt.GetContext(), target, 0, userid,
+			int rc = ivadmin_ssocred_set(ctxt.GetContext(), target, AdminConstants.IVADMIN_SSOCRED_SSOWEB, userid,
 				ssouserid, ssopassword, out rsp);
 			AdminResponse.Process(rc, rsp);
 		}
@@ -176,7 +176,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 				// does not exist; other exceptions still propagate.
 				int rsp = 0;
 				int creds;
-				int rc = ivadmin_ssocred_get(ctxt.GetContext(), target, 0, userid,
+				int rc = ivadmin_ssocred_get(ctxt.GetContext(), target, AdminConstants.IVADMIN_SSOCRED_SSOWEB, userid,
 					out creds, out rsp);
 				AdminResponse.Process(rc, rsp);
 				// The handle is only used to prove the credential exists, so it is freed at once.
@@ -199,7 +199,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 		{
 			int rsp = 0;
 			int ssoCredId;
-			int rc = ivadmin_ssocred_get(ctxt.GetContext(), target, 0, userid,
+			int rc = ivadmin_ssocred_get(ctxt.GetContext(), target, AdminConstants.IVADMIN_SSOCRED_SSOWEB, userid,
 				out ssoCredId, out rsp);
 			AdminResponse.Process(rc, rsp);
 			// The string is copied into a managed one before the handle is freed on the next
@@ -218,7 +218,7 @@ namespace IBM.Taltavel.AccessManager.Admin
 		{
 			int rsp = 0;
 			int ssoCredId;
-			int rc = ivadmin_ssocred_get(ctxt.GetContext(), target, 0, userid,
+			int rc = ivadmin_ssocred_get(ctxt.GetContext(), target, AdminConstants.IVADMIN_SSOCRED_SSOWEB, userid,
 				out ssoCredId, out rsp);
 			AdminResponse.Process(rc, rsp);
 			// The password is read from the handle before the handle is freed on the next line.

@@ -67,13 +67,13 @@ namespace IBM.Taltavel.AccessManager.Admin {
       // Type values 0, 1 and 2 map to INFO, WARNING and ERROR; anything else, including the -1
       // default, prints as UNKNOWN.
       switch(type) {
-      case 0:
+      case AdminConstants.IVADMIN_RESPONSE_INFO:
 	typeStr = "INFO";
 	break;
-      case 1:
+      case AdminConstants.IVADMIN_RESPONSE_WARNING:
 	typeStr = "WARNING";
       break;
-      case 2:
+      case AdminConstants.IVADMIN_RESPONSE_ERROR:
 	typeStr = "ERROR";
 	break;
       default:
@@ -121,7 +121,7 @@ namespace IBM.Taltavel.AccessManager.Admin {
 
       int result = ivadmin_response_getok(rsp);
       // Only an exact 1 counts as OK; any other value from the native call is treated as failure.
-      if(result == 1) {
+      if(result == AdminConstants.IVADMIN_TRUE) {
 	return( true );
       }
 
@@ -164,7 +164,7 @@ namespace IBM.Taltavel.AccessManager.Admin {
 
       // A status of 1 or a zero response handle skips the error path entirely, so failure is only
       // raised when status is not 1 and a non-OK response exists.
-      if((status != 1) && (rsp != 0)  && (! AdminResponse.OK(rsp))) {
+      if((status != AdminConstants.IVADMIN_TRUE) && (rsp != 0)  && (! AdminResponse.OK(rsp))) {
 	  // Items must be copied out before the response is freed, because their messages live in the
 	  // response's memory.
 	  AdminResponseItem[] items = AdminResponse.GetResponseItems(rsp);

@@ -248,7 +248,7 @@ namespace IBM.Taltavel.AccessManager.Net
 
             // A context is a protected object directly under the role root. Its roles are created
             // as children of it.
-            ProtObj.Create(ctxt, BuildObjectPath(roleContext, null), 14, roleContext);
+            ProtObj.Create(ctxt, BuildObjectPath(roleContext, null), AdminConstants.IVADMIN_PROTOBJ_TYPE__APP_CONTAINER, roleContext);
 
             AMTrace.Trace("amnet.net", TraceLevel.Verbose, "AuthorizationRoleProvider.CreateRoleContext(): exit.");
         }
@@ -339,7 +339,7 @@ namespace IBM.Taltavel.AccessManager.Net
                 // object. An exception part way through leaves the objects created so far in
                 // place, because nothing is rolled back.
                 Group.Create(ctxt, groupName, groupDN, roleName, null);
-                ProtObj.Create(ctxt, objPath, 15, roleName);
+                ProtObj.Create(ctxt, objPath, AdminConstants.IVADMIN_PROTOBJ_TYPE__APP_LEAF, roleName);
                 Acl.Create(ctxt, groupName);
                 new Acl(ctxt, groupName).SetGroup(ctxt, groupName, MEMBERSHIP_PERMISSION);
                 ProtObj.Get(ctxt, objPath).AttachAcl(ctxt, groupName);

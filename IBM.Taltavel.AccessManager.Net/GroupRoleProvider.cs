@@ -228,7 +228,7 @@ namespace IBM.Taltavel.AccessManager.Net
                 throw new AccessManagerException("Invalid administration context.");
             }
 
-            String[] roles = Group.ListGroups(ctxt, "*/*", 0);
+            String[] roles = Group.ListGroups(ctxt, "*/*", AdminConstants.IVADMIN_MAXRETURN);
             if (roles != null)
             {
                 List<String> listRoleContexts = new List<String>();
@@ -276,11 +276,11 @@ namespace IBM.Taltavel.AccessManager.Net
 
             if (String.IsNullOrEmpty(roleContext))
             {
-                roles = Group.ListGroups(ctxt, BuildGroupName(null, "*"), 0);
+                roles = Group.ListGroups(ctxt, BuildGroupName(null, "*"), AdminConstants.IVADMIN_MAXRETURN);
             }
             else
             {
-                roles = Group.ListGroups(ctxt, BuildGroupName(roleContext, "*"), 0);
+                roles = Group.ListGroups(ctxt, BuildGroupName(roleContext, "*"), AdminConstants.IVADMIN_MAXRETURN);
             }
 
             //

@@ -88,7 +88,7 @@ namespace IBM.Taltavel.AccessManager.Net
 
       // Creates the object that IsTrusted checks; the description is the domain name followed by "
       // Windows Domain".
-      ProtObj.Create(ctxt, TRUST_OBJECTSPACE_ROOT+domain, 15,  domain+" Windows Domain" );
+      ProtObj.Create(ctxt, TRUST_OBJECTSPACE_ROOT+domain, AdminConstants.IVADMIN_PROTOBJ_TYPE__APP_LEAF,  domain+" Windows Domain" );
     }
 
 
